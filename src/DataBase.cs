@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using DalleRex.PlugIn;
 using DalleRex.CommonLib;
 using DalleRex.CommonData;
-using DalleRex.CommonData.PWObject;
 using DalleRex.DataBaseLibrary.MobileDevice;
 using DalleRex.DataBaseLibrary.DynamicGroups;
 using DalleRex.DataBaseLibrary.FileFormat;
