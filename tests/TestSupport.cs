@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using DalleRex.DataBaseLibrary;
+using DalleRex.Host;
+
+// The settings folder and the open windows are shared by the whole process.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DalleRex.Tests
+{
+    /// <summary>
+    /// A database in a temporary folder, opened through the host stand-in as the program opens it,
+    /// with the user's settings folder pointed at a temporary folder too.
+    /// </summary>
+    public sealed class TestHost : IDisposable
+    {
+        public readonly string Root;
+        public readonly string Folder;
+        public readonly DataBase DataBase;
+        public readonly MainForm MainForm;
+
+        public TestHost() : this(null)
+        {
+        }
+
+        /// <summary>a_actPrepare runs on the empty database folder before it is opened.</summary>
+        public TestHost(Action<string> a_actPrepare)
+        {
+            Root = Path.Combine(Path.GetTempPath(), "dbtest-" + Guid.NewGuid().ToString("N"));
+            Folder = Path.Combine(Root, "DataBase");
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "settings"));
+            if (a_actPrepare != null)
+            {
+                a_actPrepare(Folder);
+            }
+            DataBase = new DataBase(Folder);
+            MainForm = new MainForm(DataBase);
+        }
+
+        public Host.Host Host { get { return MainForm.Host; } }
+
+        public string PathOf(params string[] a_strParts)
+        {
+            return Path.Combine(Folder, Path.Combine(a_strParts));
+        }
+
+        public void Dispose()
+        {
+            MainForm.Dispose();
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// Answers the next window that shows a button of the given name, as a user would: it finds
+    /// the open window and presses the button.
+    /// </summary>
+    public static class Answer
+    {
+        public static Thread Press(string a_strButtonName)
+        {
+            Thread objThread = new Thread(delegate ()
+            {
+                DateTime dtGiveUp = DateTime.Now.AddSeconds(20);
+                while (DateTime.Now < dtGiveUp)
+                {
+                    Thread.Sleep(50);
+                    try
+                    {
+                        foreach (Form frmForm in Application.OpenForms)
+                        {
+                            Control[] objFound = frmForm.Controls.Find(a_strButtonName, true);
+                            if (objFound.Length > 0 && frmForm.Visible)
+                            {
+                                frmForm.Invoke((MethodInvoker)delegate { ((Button)objFound[0]).PerformClick(); });
+                                return;
+                            }
+                        }
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                }
+            });
+            objThread.IsBackground = true;
+            objThread.Start();
+            return objThread;
+        }
+    }
+}
