@@ -73,7 +73,6 @@ namespace DalleRex.Host
                     PlugCmd objCmd = new PlugCmd(a_objCmd.Source, objPlugIn.PlugID, a_objCmd.Cmd, a_objCmd.ArgIn);
                     if (objPlugIn.Exec(objCmd))
                     {
-                        a_objCmd.ArgOut = objCmd.ArgOut;
                         a_arrResults.Add(objCmd);
                     }
                 }

@@ -2,15 +2,12 @@
  * Stand-in for the DalleRex "Mobile Device" plug-in, which links the host to a handheld device
  * through ActiveSync. The device is a folder of this machine, named by the environment variable
  * DALLEREX_DEVICE_FOLDER; its database is the folder DataBase in it, one folder a site. It answers
- * "getrapiobject" and "getpdadataBaseLocation", and its menu item copies every site of the device
- * into the database through DataBase.CopyCEData.
+ * "getrapiobject" and "getpdadataBaseLocation".
  */
 using System;
 using System.Collections;
 using System.IO;
 using DalleRex.CommonData;
-using DalleRex.DataBaseLibrary;
-using DalleRex.DataBaseLibrary.MobileDevice;
 using DalleRex.PlugIn;
 using OpenNETCF.Desktop.Communication;
 
@@ -46,46 +43,6 @@ namespace DalleRex.Host
             return false;
         }
 
-        /// <summary>
-        /// Builds the device's tree: a node for each site folder, with its setup, logging-function
-        /// and event files.
-        /// </summary>
-        public static PDAPWObject[] ReadDeviceSites()
-        {
-            string strDataBase = Path.Combine(DeviceFolder, DEVICE_DATABASE.TrimStart('\\'));
-            ArrayList arrSites = new ArrayList();
-            if (Directory.Exists(strDataBase))
-            {
-                foreach (string strSiteDir in Directory.GetDirectories(strDataBase))
-                {
-                    PDAPWObject objSite = new PDAPWObject(ObjectType.Site, Path.GetFileName(strSiteDir), null);
-                    foreach (string strFile in Directory.GetFiles(strSiteDir))
-                    {
-                        string strName = Path.GetFileName(strFile);
-                        if (strName.EndsWith(DataBase.SETUP_FILE_EXT))
-                            new PDAPWObject(ObjectType.Setup, strName, objSite);
-                        else if (strName.EndsWith(DataBase.DATA_FILE_EXT))
-                            new PDAPWObject(ObjectType.LoggingFunction, strName, objSite);
-                        else if (strName.EndsWith(DataBase.EVENT_FILE_EXT))
-                            new PDAPWObject(ObjectType.Event, strName, objSite);
-                    }
-                    arrSites.Add(objSite);
-                }
-            }
-            return (PDAPWObject[])arrSites.ToArray(typeof(PDAPWObject));
-        }
-
-        private void CopyFromDevice(object sender, EventArgs e)
-        {
-            DataBase objDataBase = (DataBase)m_objHost.GetAppInfo().Database;
-            foreach (PDAPWObject objSite in ReadDeviceSites())
-            {
-                bool blnAppended = false;
-                objDataBase.CopyCEData(objSite, ref blnAppended);
-            }
-            objDataBase.PopulateData(true);
-        }
-
         public bool Support(string a_strAction) { return false; }
         public void Init() { }
         public void Term() { }
@@ -96,14 +53,6 @@ namespace DalleRex.Host
         public PWContextMenuItem[] ContextMenuItems(string a_strLoggerFamily, PWObject a_objPWObject) { return null; }
         public PWTabPage[] PropertyPages { get { return null; } }
 
-        public PWMenuItem[] MenuItems
-        {
-            get
-            {
-                PWMenuItem objItem = new PWMenuItem("Copy sites from device", Name, this);
-                objItem.Click += CopyFromDevice;
-                return new PWMenuItem[] { objItem };
-            }
-        }
+        public PWMenuItem[] MenuItems { get { return null; } }
     }
 }
