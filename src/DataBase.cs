@@ -88,6 +88,7 @@ namespace DalleRex.DataBaseLibrary
         private object m_objOnRegularNodeCheckObjectsData;
 
         private EventHandler m_OnRegularNodeCheckFinishedHandler;
+        private System.Threading.Timer m_objRegularNodeCheck;
 
         private List<DynamicGroup> m_Views = new List<DynamicGroup>();
 
@@ -3375,6 +3376,16 @@ namespace DalleRex.DataBaseLibrary
             }
         }
 
+        /// <summary>
+        /// Each interval (milliseconds) given by "setregularnodechecktimer": the node check handler
+        /// visits the tree from the root, then the finished handler is called.
+        /// </summary>
+        private void RegularNodeCheck(object a_objState)
+        {
+            RootPWObject.RecurseObjects(m_OnRegularNodeCheckObjectsHandler, m_objOnRegularNodeCheckObjectsData);
+            m_OnRegularNodeCheckFinishedHandler(this, EventArgs.Empty);
+        }
+
         bool IPlugBI.Exec(PlugCmd a_objCmd)
         {
             bool blnResult = false;
@@ -3432,6 +3443,11 @@ namespace DalleRex.DataBaseLibrary
                         m_OnRegularNodeCheckFinishedHandler = (EventHandler)arrRegularNodeCheckTimerHandler[2];
                         m_objOnRegularNodeCheckObjectsData = (arrRegularNodeCheckTimerHandler.Count > 3) ?
                             arrRegularNodeCheckTimerHandler[3] : null;
+                        if (m_objRegularNodeCheck == null)
+                        {
+                            m_objRegularNodeCheck = new System.Threading.Timer(new TimerCallback(RegularNodeCheck));
+                        }
+                        m_objRegularNodeCheck.Change(m_iRegularNodeCheckTimer, m_iRegularNodeCheckTimer);
                         break;
                     }
                 case "saveloggeddata":
