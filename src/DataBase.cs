@@ -432,7 +432,7 @@ namespace DalleRex.DataBaseLibrary
                 else
                 {
                     strDescription = Path.Combine(m_PDADataBaseDir, a_objPDAPWObject.Parent.FileInfo.FileName);
-                    CopyAndEditPDADataFile(m_strDataBaseLoc, strDescription, a_objPDAPWObject);
+                    CopyAndEditPDADataFile(Path.Combine(m_strDataBaseLoc, a_objPDAPWObject.Parent.FileInfo.FileName), strDescription, a_objPDAPWObject);
                 }
 
                 blnResult = true;
