@@ -1631,14 +1631,14 @@ namespace DalleRex.DataBaseLibrary
                 if (a_objPWObject.IsReferenced)
                 {
                     
-                    strPath = string.Format(@"{0}\{1}{2}"
+                    strPath = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}{2}"
                         , GetSitePath(a_objPWObject.ReferencedParent.Name)
                         , a_objPWObject.ReferencedParent.Name
                         , VIRTUAL_SITE_EXT);
                 }
                 if (strPath.Length == 0)
                 {
-                    strPath = string.Format(@"{0}\{1}{2}"
+                    strPath = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}{2}"
                         , GetSitePath(a_objPWObject.Name)
                         , a_objPWObject.Name
                         , VIRTUAL_SITE_EXT);
