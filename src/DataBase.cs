@@ -1158,9 +1158,9 @@ namespace DalleRex.DataBaseLibrary
             var safeHandle = APIWrapper.SafeNativeMethods.FindFirstFile(Path.Combine(path, ext), finddata);
             if (!safeHandle.IsInvalid && !safeHandle.IsClosed)
             {
-                yield return finddata.fileName;
+                yield return Path.Combine(path, finddata.fileName);
                 while (APIWrapper.SafeNativeMethods.FindNextFile(safeHandle, finddata))
-                    yield return finddata.fileName;
+                    yield return Path.Combine(path, finddata.fileName);
                 safeHandle.Close();
             }
         }
@@ -2193,7 +2193,7 @@ namespace DalleRex.DataBaseLibrary
 
                                             foreach (string ext in arrExt)
                                             {
-                                                foreach (string strFile in EnumerateFiles(GetSitePath(objPWObject), ext))
+                                                foreach (string strFile in EnumerateFiles(GetSitePath(objPWObject.ReferencedParent), ext))
                                                 {
                                                     XmlDocument objXMLDocument = new XmlDocument();
                                                     objXMLDocument.Load(strFile);
