@@ -1159,9 +1159,9 @@ namespace DalleRex.DataBaseLibrary
             var safeHandle = APIWrapper.SafeNativeMethods.FindFirstFile(Path.Combine(path, ext), finddata);
             if (!safeHandle.IsInvalid && !safeHandle.IsClosed)
             {
-                yield return finddata.fileName;
+                yield return Path.Combine(path, finddata.fileName);
                 while (APIWrapper.SafeNativeMethods.FindNextFile(safeHandle, finddata))
-                    yield return finddata.fileName;
+                    yield return Path.Combine(path, finddata.fileName);
                 safeHandle.Close();
             }
         }
@@ -1632,14 +1632,14 @@ namespace DalleRex.DataBaseLibrary
                 if (a_objPWObject.IsReferenced)
                 {
                     
-                    strPath = string.Format(@"{0}\{1}{2}"
+                    strPath = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}{2}"
                         , GetSitePath(a_objPWObject.ReferencedParent.Name)
                         , a_objPWObject.ReferencedParent.Name
                         , VIRTUAL_SITE_EXT);
                 }
                 if (strPath.Length == 0)
                 {
-                    strPath = string.Format(@"{0}\{1}{2}"
+                    strPath = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}{2}"
                         , GetSitePath(a_objPWObject.Name)
                         , a_objPWObject.Name
                         , VIRTUAL_SITE_EXT);
@@ -2194,7 +2194,7 @@ namespace DalleRex.DataBaseLibrary
 
                                             foreach (string ext in arrExt)
                                             {
-                                                foreach (string strFile in EnumerateFiles(GetSitePath(objPWObject), ext))
+                                                foreach (string strFile in EnumerateFiles(GetSitePath(objPWObject.ReferencedParent), ext))
                                                 {
                                                     XmlDocument objXMLDocument = new XmlDocument();
                                                     objXMLDocument.Load(strFile);
