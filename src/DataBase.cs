@@ -640,7 +640,7 @@ namespace DalleRex.DataBaseLibrary
                         iNumberOfLoggedDataExtraFiles++;
                     }
                 }
-                Directory.CreateDirectory(m_strDataBaseLoc + "\\" + Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles);
+                Directory.CreateDirectory(Path.Combine(m_strDataBaseLoc, Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles));
                 objObjectData.SiteName = Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles;
             }
             string strFileName = GetLoggingObjectFilePath(objObjectData);
@@ -1012,7 +1012,7 @@ namespace DalleRex.DataBaseLibrary
                         }
                     }
 
-                    Directory.CreateDirectory(m_strDataBaseLoc + "\\" + Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles);
+                    Directory.CreateDirectory(Path.Combine(m_strDataBaseLoc, Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles));
                     objLoggedData.SiteName = Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles;
                 }
 
