@@ -646,6 +646,11 @@ namespace DalleRex.DataBaseLibrary
             string strFileName = GetLoggingObjectFilePath(objObjectData);
             PWObject objPWSiteObject = Manager.FindObject(
                 objObjectData.SiteName, ObjectType.Site, Manager.Root, true);
+            if (Manager.ObjectExists(objPWSiteObject) == false)
+            {
+                Manager.Root.Children.Add(objPWSiteObject);
+                SendAddPWObjectEvent(objPWSiteObject, null, true);
+            }
 
             if (!File.Exists(strFileName))
             {
