@@ -641,12 +641,17 @@ namespace DalleRex.DataBaseLibrary
                         iNumberOfLoggedDataExtraFiles++;
                     }
                 }
-                Directory.CreateDirectory(m_strDataBaseLoc + "\\" + Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles);
+                Directory.CreateDirectory(Path.Combine(m_strDataBaseLoc, Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles));
                 objObjectData.SiteName = Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles;
             }
             string strFileName = GetLoggingObjectFilePath(objObjectData);
             PWObject objPWSiteObject = Manager.FindObject(
                 objObjectData.SiteName, ObjectType.Site, Manager.Root, true);
+            if (Manager.ObjectExists(objPWSiteObject) == false)
+            {
+                Manager.Root.Children.Add(objPWSiteObject);
+                SendAddPWObjectEvent(objPWSiteObject, null, true);
+            }
 
             if (!File.Exists(strFileName))
             {
@@ -1013,7 +1018,7 @@ namespace DalleRex.DataBaseLibrary
                         }
                     }
 
-                    Directory.CreateDirectory(m_strDataBaseLoc + "\\" + Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles);
+                    Directory.CreateDirectory(Path.Combine(m_strDataBaseLoc, Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles));
                     objLoggedData.SiteName = Language.srNewSite + " " + iNumberOfLoggedDataExtraFiles;
                 }
 
