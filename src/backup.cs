@@ -250,9 +250,10 @@ namespace DalleRex.DataBaseLibrary
 		//
 		private void m_objTimer_Tick(object sender, System.EventArgs e)
 		{
-			// Runs once per minute while the timer is enabled.
+			// Runs once per minute while the timer is enabled, and copies once the day after the
+			// last backup has reached the copy time, as the catch-up in LoadSettings does.
 			DateTime	dtNow = DateTime.Now;
-			if( (dtNow.Add( m_objTimeOfCopy )) > dtNow )
+			if( m_LastBackup.Date.AddDays( 1 ).Add( m_objTimeOfCopy ) < dtNow )
 				BackUpDir();
 		}
 
