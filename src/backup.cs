@@ -324,7 +324,7 @@ namespace DalleRex.DataBaseLibrary
 			//
 			// Start the scheduler for next time to backup:
 			//
-			m_objTimer.Enabled = true;
+			m_objHost.MainForm.BeginInvoke( (System.Windows.Forms.MethodInvoker)delegate { m_objTimer.Enabled = true; } );
 		}
 
 		private void m_objAutoBackUp_Click(object sender, EventArgs e)
