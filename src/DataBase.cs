@@ -1957,7 +1957,7 @@ namespace DalleRex.DataBaseLibrary
                         }
                         if (objPWObject != null)
                         {
-                            string filePath = GetDirectoryPath(objPWObject) + "\\" + PWObject.GetDerivedSiteFileName(objPWObject.Name);
+                            string filePath = Path.Combine(GetDirectoryPath(objPWObject), PWObject.GetDerivedSiteFileName(objPWObject.Name));
                             objPWObject.IsDerivedSite = File.Exists(filePath);
                         }
                     }
@@ -2251,8 +2251,8 @@ namespace DalleRex.DataBaseLibrary
                                 if (blnResult && objPWObject.IsDerivedSite)
                                 {
                                     string siteFolder = this.GetSitePath(objPWObject.Name);
-                                    string oldFilePath = siteFolder + "\\" + PWObject.GetDerivedSiteFileName(strOldName);
-                                    string newFilePath = siteFolder + "\\" + PWObject.GetDerivedSiteFileName(objPWObject.Name);
+                                    string oldFilePath = Path.Combine(siteFolder, PWObject.GetDerivedSiteFileName(strOldName));
+                                    string newFilePath = Path.Combine(siteFolder, PWObject.GetDerivedSiteFileName(objPWObject.Name));
                                     File.Move(oldFilePath, newFilePath);
                                 }
 

@@ -102,7 +102,7 @@ namespace DalleRex.DataBaseLibrary
 		protected DerivedSiteSkeleton(){}
 
 		protected string SiteFileName(PWObject pwObject) {
-			return m_DataBase.GetDirectoryPath(pwObject) + "\\" + PWObject.GetDerivedSiteFileName(pwObject.Name);
+			return Path.Combine(m_DataBase.GetDirectoryPath(pwObject), PWObject.GetDerivedSiteFileName(pwObject.Name));
 		}
 
 		protected virtual void LoadConfig() {
@@ -172,7 +172,7 @@ namespace DalleRex.DataBaseLibrary
 
 		public virtual void SaveConfig() {
 			string sitePath = m_DataBase.GetSitePath(m_Name);
-			string fileName = sitePath + "\\" + PWObject.GetDerivedSiteFileName(m_Name);
+			string fileName = Path.Combine(sitePath, PWObject.GetDerivedSiteFileName(m_Name));
 
 			if (!Directory.Exists(sitePath))
 				Directory.CreateDirectory(sitePath);
