@@ -297,6 +297,7 @@ namespace DalleRex.DataBaseLibrary
                     }
                     else if (remove && result && view.MatchingSites.Contains(pwsite))
                     {
+                        matchfound = true;
                         view.MatchingSites.Remove(pwsite);
                     }
                 });
