@@ -171,7 +171,7 @@ namespace DalleRex.Tests
                 System.Collections.ArrayList arrResults;
                 PlugCmd objCmd = new PlugCmd(null, "AutomaticBackup", "getbackuppath", null);
                 Assert.True(objHost.Host.ExecuteReturn(objCmd, out arrResults));
-                Assert.Equal(strFolder, objCmd.ArgOut);
+                Assert.Equal(strFolder, ((PlugCmd)arrResults[0]).ArgOut);
                 // LastBackup was saved as today, so nothing was due
                 Assert.False(Directory.Exists(strFolder));
 

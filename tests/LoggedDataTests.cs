@@ -38,7 +38,7 @@ namespace DalleRex.Tests
             ArrayList arrResults;
             PlugCmd objCmd = new PlugCmd(null, "DataBase", a_strCmd, a_objArg);
             Assert.True(a_objHost.Host.ExecuteReturn(objCmd, out arrResults), a_strCmd);
-            return objCmd.ArgOut;
+            return ((PlugCmd)arrResults[0]).ArgOut;
         }
 
         private static PWObject Node(TestHost a_objHost, string a_strSite, string a_strName)
