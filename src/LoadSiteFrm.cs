@@ -280,7 +280,7 @@ namespace DalleRex.DataBaseLibrary
 				// suffix and with no family.
 				reader.Close();
 
-				return new LoggerSite(fileName.Substring(0, loc - 1), fileName, "");
+				return new LoggerSite(fileName.Substring(0, loc), fileName, "");
 			}
 
 			return null;
