@@ -3419,7 +3419,7 @@ namespace DalleRex.DataBaseLibrary
                         {
                             ArrayList arrParams = a_objCmd.ArgIn as ArrayList;
                             RegDir = (string)arrParams[0];
-                            m_strDataBaseLoc = RegGetDataBaseLocation(RegDir);
+                            m_strDataBaseLoc = RegGetDataBaseLocation(DataBaseDirectory);
                         }
                         blnResult = true;
                         break;
