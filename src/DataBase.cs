@@ -1225,7 +1225,7 @@ namespace DalleRex.DataBaseLibrary
                         }
                     }
 
-                    Directory.CreateDirectory(m_strDataBaseLoc + "\\" + Language.srNewSite + " " + numberOfLoggedDataExtraFiles);
+                    Directory.CreateDirectory(Path.Combine(m_strDataBaseLoc, Language.srNewSite + " " + numberOfLoggedDataExtraFiles));
                     objEventData.SiteName = Language.srNewSite + " " + numberOfLoggedDataExtraFiles;
                 }
 
