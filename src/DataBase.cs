@@ -2464,7 +2464,7 @@ namespace DalleRex.DataBaseLibrary
                             arrParams.Add(a_objPWObject);
                             m_objHost.Execute(new PlugCmd(this, strDestinationPlugIn, "sentloggeddata", arrParams));
                         }
-                        if (eType == EventDataBlockTypes.RainGauge)
+                        if (eType == EventDataBlockTypes.RainGauge && objLoggingFunction != null)
                         {
                             LoggingFunction objLoggingFunctionTotal =
                                 objLoggingFunction.CreateDerivedCumulativeTotalLoggingFunction(objLoggingFunction.DataInterval, DataUnitsEnum.mm);
