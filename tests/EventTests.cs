@@ -1,0 +1,290 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using DalleRex.CommonData;
+using DalleRex.PlugIn;
+using Xunit;
+using BlockType = DalleRex.CommonData.EventDataBlockTypes;
+
+namespace DalleRex.Tests
+{
+    public class EventTests
+    {
+        private static readonly DateTime m_dtBase = new DateTime(2020, 1, 1, 10, 0, 0);
+
+        /// <summary>A plug-in that keeps the logging functions sent to it with "sentloggeddata".</summary>
+        private class Recorder : IPlugBI
+        {
+            public List<LoggingFunction> Functions = new List<LoggingFunction>();
+            public string PlugID { get { return "Recorder"; } }
+            public string Name { get { return PlugID; } }
+            public string Version { get { return "1"; } }
+            public IHostBI Host { get; set; }
+            public bool Exec(PlugCmd a_objCmd)
+            {
+                Functions.Add((LoggingFunction)((ArrayList)a_objCmd.ArgIn)[0]);
+                return true;
+            }
+            public bool Support(string a_strAction) { return false; }
+            public void Init() { }
+            public void Term() { }
+            public IPlugInForm CreateForm(int a_iFormIndex, object a_objData) { return null; }
+            public void ApplyProperties(object sender, PlugInPropertiesEventArgs e) { }
+            public PWStatusBarPanel[] StatusBarPanels { get { return null; } }
+            public PWToolBar[] ToolBars { get { return null; } }
+            public PWMenuItem[] MenuItems { get { return null; } }
+            public PWContextMenuItem[] ContextMenuItems(string a_strFamily, PWObject a_objPWObject) { return null; }
+            public PWTabPage[] PropertyPages { get { return null; } }
+        }
+
+        /// <summary>A block with one entry of a_dValue at each of the minutes after 10:00.</summary>
+        private static EventDataBlock Block(BlockType a_eType, string a_strChannel, double a_dValue, params int[] a_arrMinutes)
+        {
+            EventDataBlock objBlock = new EventDataBlock(a_eType, a_strChannel);
+            foreach (int iMinute in a_arrMinutes)
+            {
+                objBlock.AddEvent(a_eType == BlockType.Unknown
+                    ? new SystemEventEntry(m_dtBase.AddMinutes(iMinute), a_dValue, "Read back")
+                    : new EventEntry(m_dtBase.AddMinutes(iMinute), a_dValue));
+            }
+            return objBlock;
+        }
+
+        private static EventData Data(string a_strSite, params EventDataBlock[] a_arrBlocks)
+        {
+            EventData objData = new EventData();
+            objData.SiteName = a_strSite;
+            Array.ForEach(a_arrBlocks, objData.SetEventDataBlock);
+            return objData;
+        }
+
+        /// <summary>A site with a rain gauge on channel 1, an overflow on channel 2 and a read-back at 11:00.</summary>
+        private static EventData North()
+        {
+            return Data("North", Block(BlockType.RainGauge, "1", 0.2, 1, 7, 40),
+                Block(BlockType.Overflow, "2", 1, -55, -50, -40),
+                Block(BlockType.Unknown, "", 0, 60));
+        }
+
+        private static object Send(TestHost a_objHost, string a_strCmd, object a_objArg)
+        {
+            PlugCmd objCmd = new PlugCmd(null, "DataBase", a_strCmd, a_objArg);
+            ArrayList arrResults;
+            Assert.True(a_objHost.Host.ExecuteReturn(objCmd, out arrResults));
+            return objCmd.ArgOut;
+        }
+
+        private static PWObject Node(TestHost a_objHost, string a_strSite, string a_strName)
+        {
+            PWObject objSite = a_objHost.DataBase.FindObject(a_strSite, ObjectType.Site, null, false);
+            return a_strName == null ? objSite : a_objHost.DataBase.FindObject(a_strName, ObjectType.Event, objSite, false);
+        }
+
+        private static List<string> Children(TestHost a_objHost, string a_strSite)
+        {
+            List<string> lstNames = new List<string>();
+            foreach (PWObject objChild in Node(a_objHost, a_strSite, null).Children)
+            {
+                lstNames.Add(objChild.Name);
+            }
+            lstNames.Sort();
+            return lstNames;
+        }
+
+        private static DateRangeInfo Range(TestHost a_objHost, PWObject a_objPWObject)
+        {
+            DateRangeInfo objRange = new DateRangeInfo();
+            objRange.ObjectType = ObjectType.Event;
+            Send(a_objHost, "getdaterange", new ArrayList { a_objPWObject, objRange });
+            return objRange;
+        }
+
+        private static List<double> Rounded(LoggingFunction a_objFunction)
+        {
+            return a_objFunction.DataBlocks[0].DataReadings.ConvertAll(d => Math.Round(d, 9));
+        }
+
+        private static EventData FromFile(TestHost a_objHost, string a_strSite, BlockType a_eFilter)
+        {
+            return a_objHost.DataBase.GetEventData(a_objHost.PathOf(a_strSite, a_strSite + ".event.xml"), a_eFilter);
+        }
+
+        [Fact]
+        public void SaveEventDataWritesTheFileAndOneNodePerBlock()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                EventData objData = North();
+                objData.SetEventDataBlock(new EventDataBlock(BlockType.Pump, "3"));
+                Send(objHost, "saveeventdata", objData);
+
+                EventData objSaved = FromFile(objHost, "North", BlockType.Events);
+                Assert.Equal(3, objSaved.EventDataBlocks.Count);
+                Assert.Null(objSaved.GetEventDataBlock(BlockType.Pump, "3"));
+                Assert.Equal(new List<string> { "Events", "Overflow Events 2", "Rain gauge Events 1" }, Children(objHost, "North"));
+                Assert.Equal(BlockType.RainGauge, Node(objHost, "North", "Rain gauge Events 1").CustomValues["EventDataType"]);
+            }
+        }
+
+        [Fact]
+        public void BlankSiteNameMakesNewSiteN()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                EventData objFirst = Data("", Block(BlockType.Pump, "1", 1, 0));
+                EventData objSecond = Data("", Block(BlockType.Pump, "1", 1, 0));
+                Send(objHost, "saveeventdata", objFirst);
+                Send(objHost, "saveeventdata", objSecond);
+
+                Assert.Equal("New site 0", objFirst.SiteName);
+                Assert.Equal("New site 1", objSecond.SiteName);
+                Assert.True(File.Exists(objHost.PathOf("New site 1", "New site 1.event.xml")));
+                Assert.Equal(new List<string> { "Pump Events 1" }, Children(objHost, "New site 0"));
+                Assert.Empty(Directory.GetDirectories(objHost.Root, "*New site*"));
+            }
+        }
+
+        [Fact]
+        public void SaveEventDataMergesOnlyTheMissingEntriesAndTheNewParameters()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                Send(objHost, "saveeventdata", North());
+                EventData objHanded = null;
+                Node(objHost, "North", null).OnEvent += delegate(PWObject a_objSite, EventData a_objData) { objHanded = a_objData; };
+
+                EventDataBlock objRain = Block(BlockType.RainGauge, "1", 0.2, 7, 50);
+                objRain.ExtraParameters["TipSize"] = "0.2";
+                Send(objHost, "saveeventdata", Data("North", objRain, Block(BlockType.Overflow, "5", 1, 3),
+                    new EventDataBlock(BlockType.Pump, "3")));
+
+                EventData objSaved = FromFile(objHost, "North", BlockType.Events);
+                EventDataBlock objSavedRain = objSaved.GetEventDataBlock(BlockType.RainGauge, "1");
+                Assert.Equal(new[] { 1.0, 7, 40, 50 }, objSavedRain.EventDataEntries.ConvertAll(e => (e.EventTime - m_dtBase).TotalMinutes));
+                Assert.Equal("0.2", objSavedRain.ExtraParameters["TipSize"]);
+                Assert.Equal(3, objSaved.GetEventDataBlock(BlockType.Overflow, "2").EventDataEntries.Count);
+                Assert.Single(objSaved.GetEventDataBlock(BlockType.Overflow, "5").EventDataEntries);
+                Assert.Null(objSaved.GetEventDataBlock(BlockType.Pump, "3"));
+                Assert.Equal(new List<string> { "Events", "Overflow Events 2", "Overflow Events 5", "Rain gauge Events 1" },
+                    Children(objHost, "North"));
+                Assert.Equal(4, objHanded.GetEventDataBlock(BlockType.RainGauge, "1").EventDataEntries.Count);
+            }
+        }
+
+        [Fact]
+        public void SaveEventParametersAddsParametersButNoEntries()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                Send(objHost, "saveeventdata", North());
+                EventDataBlock objOverflow = Block(BlockType.Overflow, "2", 1, 30);
+                objOverflow.ExtraParameters["Level"] = "1.5";
+                Send(objHost, "saveeventparameters", Data("North", objOverflow, Block(BlockType.Pump, "4", 1, 30)));
+
+                EventData objSaved = FromFile(objHost, "North", BlockType.Events);
+                EventDataBlock objSavedOverflow = objSaved.GetEventDataBlock(BlockType.Overflow, "2");
+                Assert.Equal("1.5", objSavedOverflow.ExtraParameters["Level"]);
+                Assert.Equal(3, objSavedOverflow.EventDataEntries.Count);
+                Assert.Null(objSaved.GetEventDataBlock(BlockType.Pump, "4"));
+            }
+        }
+
+        [Fact]
+        public void GetEventDataByNodeOrByFileWithTheTypeFilter()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                Send(objHost, "saveeventdata", North());
+
+                EventData objByNode = (EventData)Send(objHost, "geteventdata", Node(objHost, "North", "Overflow Events 2"));
+                Assert.Equal(3, objByNode.EventDataBlocks.Count);
+                EventData objOverflows = FromFile(objHost, "North", BlockType.Overflow);
+                Assert.Equal(BlockType.Overflow, Assert.Single(objOverflows.EventDataBlocks).Type);
+                Assert.Null(FromFile(objHost, "South", BlockType.Events));
+            }
+        }
+
+        [Fact]
+        public void SetEventsDescNamesTheNodesOfNewEvents()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                objHost.Host.Execute(new PlugCmd(null, "DataBase", "seteventsdesc", "Logger"));
+                Send(objHost, "saveeventdata", North());
+
+                Assert.Equal(new List<string> { "Logger", "Overflow Logger 2", "Rain gauge Logger 1" }, Children(objHost, "North"));
+            }
+        }
+
+        [Fact]
+        public void RemovingAnEventNodeRemovesItsBlock()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                Send(objHost, "saveeventdata", North());
+
+                Assert.True(objHost.DataBase.RemovePWObject(Node(objHost, "North", "Rain gauge Events 1")));
+                Assert.Equal(new List<string> { "Events", "Overflow Events 2" }, Children(objHost, "North"));
+                Assert.Equal(2, FromFile(objHost, "North", BlockType.Events).EventDataBlocks.Count);
+
+                // the last block gone, the file goes too
+                Assert.True(objHost.DataBase.RemovePWObject(Node(objHost, "North", "Overflow Events 2")));
+                Assert.True(objHost.DataBase.RemovePWObject(Node(objHost, "North", "Events")));
+                Assert.Empty(Children(objHost, "North"));
+                Assert.False(File.Exists(objHost.PathOf("North", "North.event.xml")));
+            }
+        }
+
+        [Fact]
+        public void GetDateRangeOfAnEventNodeEndsAtTheLastReadBack()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                Send(objHost, "saveeventdata", North());
+                Send(objHost, "saveeventdata", Data("South", Block(BlockType.Overflow, "2", 1, 5, 20)));
+
+                DateRangeInfo objRange = Range(objHost, Node(objHost, "North", "Rain gauge Events 1"));
+                Assert.True(objRange.Valid);
+                Assert.Equal(m_dtBase.AddMinutes(1), objRange.StartTime);
+                Assert.Equal(m_dtBase.AddMinutes(60), objRange.EndTime);
+
+                objRange = Range(objHost, Node(objHost, "South", null));
+                Assert.Equal(m_dtBase.AddMinutes(5), objRange.StartTime);
+                Assert.Equal(m_dtBase.AddMinutes(20), objRange.EndTime);
+            }
+        }
+
+        [Fact]
+        public void RecurseEventsLoggedDataSendsRawFifteenMinuteAndCumulativeFunctions()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                EventData objData = North();
+                objData.GetEventDataBlock(BlockType.RainGauge, "1").AddEvent(new EventEntry(m_dtBase.AddMinutes(50), 0.5));
+                Send(objHost, "saveeventdata", objData);
+                Recorder objRecorder = new Recorder();
+                objHost.Host.PlugIns.Add(objRecorder);
+
+                // over the whole site: only the rain gauge node has a rain gauge block
+                Send(objHost, "recurseeventsloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", BlockType.RainGauge });
+                Assert.Equal(3, objRecorder.Functions.Count);
+                LoggingFunction objRaw = objRecorder.Functions[0];
+                Assert.True(objRaw.IsRainGauge);
+                Assert.Equal(new[] { 0.2, 0.2, 0.2, 0.5 }, objRaw.DataBlocks.ConvertAll(b => b.DataReadings[0]));
+                LoggingFunction objFifteen = objRecorder.Functions[1];
+                Assert.Equal(TimeSpan.FromMinutes(15), objFifteen.DataInterval);
+                Assert.Equal(m_dtBase, objFifteen.DataStart);
+                Assert.Equal(new[] { 0.4, 0, 0.2, 0.5 }, Rounded(objFifteen));
+                Assert.Equal(new[] { 0.4, 0.4, 0.6, 1.1 }, Rounded(objRecorder.Functions[2]));
+
+                // an overflow counts its entries in each interval and has no cumulative total
+                objRecorder.Functions.Clear();
+                Send(objHost, "recurseeventsloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", BlockType.Overflow });
+                Assert.Equal(2, objRecorder.Functions.Count);
+                Assert.Equal(m_dtBase.AddMinutes(-60), objRecorder.Functions[1].DataStart);
+                Assert.Equal(new[] { 2.0, 1 }, objRecorder.Functions[1].DataBlocks[0].DataReadings);
+            }
+        }
+    }
+}
