@@ -1231,7 +1231,7 @@ namespace DalleRex.DataBaseLibrary
                         }
                     }
 
-                    Directory.CreateDirectory(m_strDataBaseLoc + "\\" + Language.srNewSite + " " + numberOfLoggedDataExtraFiles);
+                    Directory.CreateDirectory(Path.Combine(m_strDataBaseLoc, Language.srNewSite + " " + numberOfLoggedDataExtraFiles));
                     objEventData.SiteName = Language.srNewSite + " " + numberOfLoggedDataExtraFiles;
                 }
 
@@ -2470,7 +2470,7 @@ namespace DalleRex.DataBaseLibrary
                             arrParams.Add(a_objPWObject);
                             m_objHost.Execute(new PlugCmd(this, strDestinationPlugIn, "sentloggeddata", arrParams));
                         }
-                        if (eType == EventDataBlockTypes.RainGauge)
+                        if (eType == EventDataBlockTypes.RainGauge && objLoggingFunction != null)
                         {
                             LoggingFunction objLoggingFunctionTotal =
                                 objLoggingFunction.CreateDerivedCumulativeTotalLoggingFunction(objLoggingFunction.DataInterval, DataUnitsEnum.mm);
