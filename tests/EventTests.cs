@@ -67,13 +67,6 @@ namespace DalleRex.Tests
                 Block(BlockType.Unknown, "", 0, 60));
         }
 
-        private static object Send(TestHost a_objHost, string a_strCmd, object a_objArg)
-        {
-            PlugCmd objCmd = new PlugCmd(null, "DataBase", a_strCmd, a_objArg);
-            ArrayList arrResults;
-            Assert.True(a_objHost.Host.ExecuteReturn(objCmd, out arrResults));
-            return objCmd.ArgOut;
-        }
 
         private static PWObject Node(TestHost a_objHost, string a_strSite, string a_strName)
         {
@@ -96,7 +89,7 @@ namespace DalleRex.Tests
         {
             DateRangeInfo objRange = new DateRangeInfo();
             objRange.ObjectType = ObjectType.Event;
-            Send(a_objHost, "getdaterange", new ArrayList { a_objPWObject, objRange });
+            a_objHost.Send("getdaterange", new ArrayList { a_objPWObject, objRange });
             return objRange;
         }
 
@@ -117,7 +110,7 @@ namespace DalleRex.Tests
             {
                 EventData objData = North();
                 objData.SetEventDataBlock(new EventDataBlock(BlockType.Pump, "3"));
-                Send(objHost, "saveeventdata", objData);
+                objHost.Send("saveeventdata", objData);
 
                 EventData objSaved = FromFile(objHost, "North", BlockType.Events);
                 Assert.Equal(3, objSaved.EventDataBlocks.Count);
@@ -134,8 +127,8 @@ namespace DalleRex.Tests
             {
                 EventData objFirst = Data("", Block(BlockType.Pump, "1", 1, 0));
                 EventData objSecond = Data("", Block(BlockType.Pump, "1", 1, 0));
-                Send(objHost, "saveeventdata", objFirst);
-                Send(objHost, "saveeventdata", objSecond);
+                objHost.Send("saveeventdata", objFirst);
+                objHost.Send("saveeventdata", objSecond);
 
                 Assert.Equal("New site 0", objFirst.SiteName);
                 Assert.Equal("New site 1", objSecond.SiteName);
@@ -150,13 +143,13 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveeventdata", North());
+                objHost.Send("saveeventdata", North());
                 EventData objHanded = null;
                 Node(objHost, "North", null).OnEvent += delegate(PWObject a_objSite, EventData a_objData) { objHanded = a_objData; };
 
                 EventDataBlock objRain = Block(BlockType.RainGauge, "1", 0.2, 7, 50);
                 objRain.ExtraParameters["TipSize"] = "0.2";
-                Send(objHost, "saveeventdata", Data("North", objRain, Block(BlockType.Overflow, "5", 1, 3),
+                objHost.Send("saveeventdata", Data("North", objRain, Block(BlockType.Overflow, "5", 1, 3),
                     new EventDataBlock(BlockType.Pump, "3")));
 
                 EventData objSaved = FromFile(objHost, "North", BlockType.Events);
@@ -177,10 +170,10 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveeventdata", North());
+                objHost.Send("saveeventdata", North());
                 EventDataBlock objOverflow = Block(BlockType.Overflow, "2", 1, 30);
                 objOverflow.ExtraParameters["Level"] = "1.5";
-                Send(objHost, "saveeventparameters", Data("North", objOverflow, Block(BlockType.Pump, "4", 1, 30)));
+                objHost.Send("saveeventparameters", Data("North", objOverflow, Block(BlockType.Pump, "4", 1, 30)));
 
                 EventData objSaved = FromFile(objHost, "North", BlockType.Events);
                 EventDataBlock objSavedOverflow = objSaved.GetEventDataBlock(BlockType.Overflow, "2");
@@ -195,9 +188,9 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveeventdata", North());
+                objHost.Send("saveeventdata", North());
 
-                EventData objByNode = (EventData)Send(objHost, "geteventdata", Node(objHost, "North", "Overflow Events 2"));
+                EventData objByNode = (EventData)objHost.Send("geteventdata", Node(objHost, "North", "Overflow Events 2"));
                 Assert.Equal(3, objByNode.EventDataBlocks.Count);
                 EventData objOverflows = FromFile(objHost, "North", BlockType.Overflow);
                 Assert.Equal(BlockType.Overflow, Assert.Single(objOverflows.EventDataBlocks).Type);
@@ -211,7 +204,7 @@ namespace DalleRex.Tests
             using (TestHost objHost = new TestHost())
             {
                 objHost.Host.Execute(new PlugCmd(null, "DataBase", "seteventsdesc", "Logger"));
-                Send(objHost, "saveeventdata", North());
+                objHost.Send("saveeventdata", North());
 
                 Assert.Equal(new List<string> { "Logger", "Overflow Logger 2", "Rain gauge Logger 1" }, Children(objHost, "North"));
             }
@@ -222,7 +215,7 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveeventdata", North());
+                objHost.Send("saveeventdata", North());
 
                 Assert.True(objHost.DataBase.RemovePWObject(Node(objHost, "North", "Rain gauge Events 1")));
                 Assert.Equal(new List<string> { "Events", "Overflow Events 2" }, Children(objHost, "North"));
@@ -241,8 +234,8 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveeventdata", North());
-                Send(objHost, "saveeventdata", Data("South", Block(BlockType.Overflow, "2", 1, 5, 20)));
+                objHost.Send("saveeventdata", North());
+                objHost.Send("saveeventdata", Data("South", Block(BlockType.Overflow, "2", 1, 5, 20)));
 
                 DateRangeInfo objRange = Range(objHost, Node(objHost, "North", "Rain gauge Events 1"));
                 Assert.True(objRange.Valid);
@@ -262,12 +255,12 @@ namespace DalleRex.Tests
             {
                 EventData objData = North();
                 objData.GetEventDataBlock(BlockType.RainGauge, "1").AddEvent(new EventEntry(m_dtBase.AddMinutes(50), 0.5));
-                Send(objHost, "saveeventdata", objData);
+                objHost.Send("saveeventdata", objData);
                 Recorder objRecorder = new Recorder();
                 objHost.Host.PlugIns.Add(objRecorder);
 
                 // over the whole site: only the rain gauge node has a rain gauge block
-                Send(objHost, "recurseeventsloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", BlockType.RainGauge });
+                objHost.Send("recurseeventsloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", BlockType.RainGauge });
                 Assert.Equal(3, objRecorder.Functions.Count);
                 LoggingFunction objRaw = objRecorder.Functions[0];
                 Assert.True(objRaw.IsRainGauge);
@@ -280,7 +273,7 @@ namespace DalleRex.Tests
 
                 // an overflow counts its entries in each interval and has no cumulative total
                 objRecorder.Functions.Clear();
-                Send(objHost, "recurseeventsloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", BlockType.Overflow });
+                objHost.Send("recurseeventsloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", BlockType.Overflow });
                 Assert.Equal(2, objRecorder.Functions.Count);
                 Assert.Equal(m_dtBase.AddMinutes(-60), objRecorder.Functions[1].DataStart);
                 Assert.Equal(new[] { 2.0, 1 }, objRecorder.Functions[1].DataBlocks[0].DataReadings);

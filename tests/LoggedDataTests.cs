@@ -33,13 +33,6 @@ namespace DalleRex.Tests
             return objFunction;
         }
 
-        private static object Send(TestHost a_objHost, string a_strCmd, object a_objArg)
-        {
-            ArrayList arrResults;
-            PlugCmd objCmd = new PlugCmd(null, "DataBase", a_strCmd, a_objArg);
-            Assert.True(a_objHost.Host.ExecuteReturn(objCmd, out arrResults), a_strCmd);
-            return ((PlugCmd)arrResults[0]).ArgOut;
-        }
 
         private static PWObject Node(TestHost a_objHost, string a_strSite, string a_strName)
         {
@@ -63,7 +56,7 @@ namespace DalleRex.Tests
                 List<UpdatePWObjectEventArgs> lstSaved = Saved(objHost);
                 LoggingFunction objIncoming = Make("North", "Flow1", m_dtStart, 1.5, 2.5);
 
-                Send(objHost, "saveloggeddata", objIncoming);
+                objHost.Send("saveloggeddata", objIncoming);
 
                 PWObject objNode = Node(objHost, "North", "Flow1");
                 Assert.True(objHost.DataBase.Manager.Root.Children.Contains(objNode.Parent));
@@ -81,17 +74,17 @@ namespace DalleRex.Tests
             using (TestHost objHost = new TestHost())
             {
                 List<UpdatePWObjectEventArgs> lstSaved = Saved(objHost);
-                Send(objHost, "saveloggeddata", Make("North", "Flow1", m_dtStart, 1.5, 2.5));
+                objHost.Send("saveloggeddata", Make("North", "Flow1", m_dtStart, 1.5, 2.5));
                 LoggingFunction objSecond = Make("North", "Flow1", m_dtStart.AddDays(1), 3.0);
 
-                Send(objHost, "saveloggeddata", objSecond);
+                objHost.Send("saveloggeddata", objSecond);
 
                 Assert.True(lstSaved[1].AppendedToExisting);
                 Assert.Same(objSecond, lstSaved[1].IncomingData);
                 Assert.Equal(m_dtStart.AddDays(1), lstSaved[1].SavedData.UpdateDates.StartDate);
                 PWObject objNode = Node(objHost, "North", "Flow1");
                 Assert.Single(objNode.Parent.Children);
-                foreach (LoggingFunction objRead in new LoggingFunction[] { (LoggingFunction)Send(objHost, "getloggeddata", objNode),
+                foreach (LoggingFunction objRead in new LoggingFunction[] { (LoggingFunction)objHost.Send("getloggeddata", objNode),
                     objHost.DataBase.GetLoggingFunction(objNode, true) })
                 {
                     Assert.Equal(2, objRead.DataBlocks.Count);
@@ -106,8 +99,8 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveloggeddata", Make("", "Flow1", m_dtStart, 1.0));
-                Send(objHost, "saveloggeddata", Make("", "Flow1", m_dtStart, 2.0));
+                objHost.Send("saveloggeddata", Make("", "Flow1", m_dtStart, 1.0));
+                objHost.Send("saveloggeddata", Make("", "Flow1", m_dtStart, 2.0));
 
                 Assert.NotNull(Node(objHost, "New site 0", "Flow1"));
                 Assert.NotNull(Node(objHost, "New site 1", "Flow1"));
@@ -122,7 +115,7 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "savevirtualloggeddata", new ArrayList { Make("Virtual", "Flow1", m_dtStart, 1.0), "Main" });
+                objHost.Send("savevirtualloggeddata", new ArrayList { Make("Virtual", "Flow1", m_dtStart, 1.0), "Main" });
 
                 Assert.True(File.Exists(objHost.PathOf("Main", "Flow1" + EXT)));
                 Assert.Equal("Virtual", objHost.DataBase.GetLoggingFunction(Node(objHost, "Main", "Flow1"), false).SiteName);
@@ -136,9 +129,9 @@ namespace DalleRex.Tests
             {
                 LoggingFunction objSaved = Make("North", "Depth2", m_dtStart, 4.25);
                 objSaved.Type = new LoggingFunctionType(LoggingFunctionEnum.Depth);
-                Send(objHost, "saveloggeddata", objSaved);
+                objHost.Send("saveloggeddata", objSaved);
 
-                LoggingFunction objRead = (LoggingFunction)Send(objHost, "getloggeddata", Node(objHost, "North", "Depth2"));
+                LoggingFunction objRead = (LoggingFunction)objHost.Send("getloggeddata", Node(objHost, "North", "Depth2"));
 
                 Assert.Equal("North", objRead.SiteName);
                 Assert.Equal(LoggingFunctionEnum.Depth, objRead.Type.Type);
@@ -146,7 +139,7 @@ namespace DalleRex.Tests
                 Assert.Equal(new double[] { 4.25 }, objRead.DataBlocks[0].DataReadings);
 
                 Answer.Press("btnOK");
-                Assert.Null(Send(objHost, "getloggeddata", Node(objHost, "North", null)));
+                Assert.Null(objHost.Send("getloggeddata", Node(objHost, "North", null)));
             }
         }
 
@@ -160,8 +153,8 @@ namespace DalleRex.Tests
                 LoggingFunction objSaved = Make("North", "Flow1", m_dtStart, 1.5, LoggingFunction.NO_VALUE, -0.125);
                 objSaved.DataBlocks[0].m_bFilled = new bool[] { false, true, false };
                 objSaved.DataUnits = new DataUnitsType(DataUnitsEnum.CFS);
-                Send(objHost, "saveloggeddata", objSaved);
-                Send(objHost, "saveloggeddata", Make("North", "Flow2", m_dtStart, 7.0));
+                objHost.Send("saveloggeddata", objSaved);
+                objHost.Send("saveloggeddata", Make("North", "Flow2", m_dtStart, 7.0));
 
                 LoggingFunction objHead = objHost.DataBase.GetLoggingFunction(Node(objHost, "North", "Flow1"), false);
                 Assert.Equal(DataUnitsEnum.CFS, objHead.DataUnits.DataUnitsEnum);
@@ -186,14 +179,14 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveloggeddata", Make("North", "Flow1", m_dtStart, 1.0, 2.0));
-                Send(objHost, "saveloggeddata", Make("North", "Flow2", m_dtStart.AddHours(-1), 1.0));
-                Send(objHost, "saveloggeddata", Make("South", "Flow1", m_dtStart.AddDays(5), 1.0));
+                objHost.Send("saveloggeddata", Make("North", "Flow1", m_dtStart, 1.0, 2.0));
+                objHost.Send("saveloggeddata", Make("North", "Flow2", m_dtStart.AddHours(-1), 1.0));
+                objHost.Send("saveloggeddata", Make("South", "Flow1", m_dtStart.AddDays(5), 1.0));
                 PWObject objNorth = Node(objHost, "North", null);
 
                 DateRangeInfo objInfo = new DateRangeInfo();
                 objInfo.ObjectType = ObjectType.LoggingFunction;
-                Assert.Same(objInfo, Send(objHost, "getdaterange", new ArrayList { objNorth, objInfo }));
+                Assert.Same(objInfo, objHost.Send("getdaterange", new ArrayList { objNorth, objInfo }));
                 Assert.True(objInfo.Valid);
                 Assert.Equal(m_dtStart.AddHours(-1), objInfo.StartTime);
                 Assert.Equal(m_dtStart.AddMinutes(30), objInfo.EndTime);
@@ -228,13 +221,13 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveloggeddata", Make("North", "Flow1", m_dtStart, 1.0));
-                Send(objHost, "saveloggeddata", Make("North", "Flow2", m_dtStart, 2.0));
-                Send(objHost, "saveloggeddata", Make("South", "Flow3", m_dtStart, 3.0));
+                objHost.Send("saveloggeddata", Make("North", "Flow1", m_dtStart, 1.0));
+                objHost.Send("saveloggeddata", Make("North", "Flow2", m_dtStart, 2.0));
+                objHost.Send("saveloggeddata", Make("South", "Flow3", m_dtStart, 3.0));
                 Recorder objRecorder = new Recorder();
                 objHost.Host.PlugIns.Add(objRecorder);
 
-                Send(objHost, "recurseloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", EventDataBlockTypes.Unknown });
+                objHost.Send("recurseloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", EventDataBlockTypes.Unknown });
 
                 Assert.Equal(2, objRecorder.Received.Count);
                 Assert.Equal(new double[] { 2.0 }, ((LoggingFunction)objRecorder.Received[1][0]).DataBlocks[0].DataReadings);
@@ -253,17 +246,17 @@ namespace DalleRex.Tests
             {
                 LoggingFunction objFunction = Make("North", "Channel 3", m_dtStart, 1.0, 2.0);
                 objFunction.Type = new LoggingFunctionType(LoggingFunctionEnum.Undefined);
-                Send(objHost, "saveloggeddata", objFunction);
+                objHost.Send("saveloggeddata", objFunction);
                 objFunction.Type = new LoggingFunctionType(LoggingFunctionEnum.Depth);
                 objFunction.DataUnits = new DataUnitsType(DataUnitsEnum.mbar);
 
                 Answer.Press("btnOK");
-                Send(objHost, "formatloggingfunctiontype", objFunction);
+                objHost.Send("formatloggingfunctiontype", objFunction);
 
                 Assert.False(File.Exists(objHost.PathOf("North", "Channel 3" + EXT)));
                 PWObject objNode = Node(objHost, "North", "Depth 3");
                 Assert.Single(objNode.Parent.Children);
-                foreach (LoggingFunction objRead in new LoggingFunction[] { (LoggingFunction)Send(objHost, "getloggeddata", objNode),
+                foreach (LoggingFunction objRead in new LoggingFunction[] { (LoggingFunction)objHost.Send("getloggeddata", objNode),
                     objHost.DataBase.GetLoggingFunction(objNode, true) })
                 {
                     Assert.Equal("Depth 3", objRead.Name);
@@ -287,7 +280,7 @@ namespace DalleRex.Tests
         {
             using (TestHost objHost = new TestHost())
             {
-                Send(objHost, "saveobjectdata", new Settings { SiteName = "", Level = 7 });
+                objHost.Send("saveobjectdata", new Settings { SiteName = "", Level = 7 });
 
                 PWObject objNode = Node(objHost, "New site 0", "Alarm settings");
                 Assert.True(objHost.DataBase.Manager.Root.Children.Contains(objNode.Parent));

@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using DalleRex.DataBaseLibrary;
 using DalleRex.Host;
+using DalleRex.PlugIn;
+using Xunit;
 
 // The settings folder and the open windows are shared by the whole process.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -45,6 +48,16 @@ namespace DalleRex.Tests
         public string PathOf(params string[] a_strParts)
         {
             return Path.Combine(Folder, Path.Combine(a_strParts));
+        }
+
+        /// <summary>
+        /// Sends a command to the DataBase plug-in through the host, as a plug-in does, and gives its answer.
+        /// </summary>
+        public object Send(string a_strCmd, object a_objArg)
+        {
+            ArrayList arrResults;
+            Assert.True(Host.ExecuteReturn(new PlugCmd(null, "DataBase", a_strCmd, a_objArg), out arrResults), a_strCmd);
+            return ((PlugCmd)arrResults[0]).ArgOut;
         }
 
         public void Dispose()
