@@ -13,30 +13,6 @@ namespace DalleRex.Tests
     {
         private static readonly DateTime m_dtBase = new DateTime(2020, 1, 1, 10, 0, 0);
 
-        /// <summary>A plug-in that keeps the logging functions sent to it with "sentloggeddata".</summary>
-        private class Recorder : IPlugBI
-        {
-            public List<LoggingFunction> Functions = new List<LoggingFunction>();
-            public string PlugID { get { return "Recorder"; } }
-            public string Name { get { return PlugID; } }
-            public string Version { get { return "1"; } }
-            public IHostBI Host { get; set; }
-            public bool Exec(PlugCmd a_objCmd)
-            {
-                Functions.Add((LoggingFunction)((ArrayList)a_objCmd.ArgIn)[0]);
-                return true;
-            }
-            public bool Support(string a_strAction) { return false; }
-            public void Init() { }
-            public void Term() { }
-            public IPlugInForm CreateForm(int a_iFormIndex, object a_objData) { return null; }
-            public void ApplyProperties(object sender, PlugInPropertiesEventArgs e) { }
-            public PWStatusBarPanel[] StatusBarPanels { get { return null; } }
-            public PWToolBar[] ToolBars { get { return null; } }
-            public PWMenuItem[] MenuItems { get { return null; } }
-            public PWContextMenuItem[] ContextMenuItems(string a_strFamily, PWObject a_objPWObject) { return null; }
-            public PWTabPage[] PropertyPages { get { return null; } }
-        }
 
         /// <summary>A block with one entry of a_dValue at each of the minutes after 10:00.</summary>
         private static EventDataBlock Block(BlockType a_eType, string a_strChannel, double a_dValue, params int[] a_arrMinutes)
@@ -272,7 +248,7 @@ namespace DalleRex.Tests
                 Assert.Equal(new[] { 0.4, 0.4, 0.6, 1.1 }, Rounded(objRecorder.Functions[2]));
 
                 // an overflow counts its entries in each interval and has no cumulative total
-                objRecorder.Functions.Clear();
+                objRecorder.Received.Clear();
                 objHost.Send("recurseeventsloggeddata", new ArrayList { Node(objHost, "North", null), "Recorder", BlockType.Overflow });
                 Assert.Equal(2, objRecorder.Functions.Count);
                 Assert.Equal(m_dtBase.AddMinutes(-60), objRecorder.Functions[1].DataStart);

@@ -201,20 +201,6 @@ namespace DalleRex.Tests
         }
 
         // The host's stand-in plug-in under another ID, recording the "sentloggeddata" it gets.
-        private class Recorder : MobileDevicePlugIn, IPlugBI
-        {
-            public readonly List<ArrayList> Received = new List<ArrayList>();
-            public new string PlugID { get { return "Recorder"; } }
-
-            public new bool Exec(PlugCmd a_objCmd)
-            {
-                if (a_objCmd.Cmd == "sentloggeddata")
-                {
-                    Received.Add((ArrayList)a_objCmd.ArgIn);
-                }
-                return true;
-            }
-        }
 
         [Fact]
         public void RecurseLoggedDataSendsEveryLoggingFunctionUnderANode()

@@ -23,16 +23,13 @@ namespace DalleRex.Tests
         }
 
         /// <summary>A logger family's plug-in: answers "getloggerconfig" for "FamA" and "checkserial".</summary>
-        private class FamilyPlugIn : IPlugBI
+        private class FamilyPlugIn : MobileDevicePlugIn, IPlugBI
         {
             public List<string> Asked = new List<string>();
 
-            public string PlugID { get { return "FamA"; } }
-            public string Name { get { return "FamA"; } }
-            public string Version { get { return "1"; } }
-            public IHostBI Host { get; set; }
+            public new string PlugID { get { return "FamA"; } }
 
-            public bool Exec(PlugCmd a_objCmd)
+            public new bool Exec(PlugCmd a_objCmd)
             {
                 Asked.Add(a_objCmd.Cmd);
                 if (a_objCmd.Cmd == "getloggerconfig" && (string)a_objCmd.ArgIn == "FamA")
@@ -47,17 +44,6 @@ namespace DalleRex.Tests
                 }
                 return false;
             }
-
-            public bool Support(string a_strAction) { return false; }
-            public void Init() { }
-            public void Term() { }
-            public IPlugInForm CreateForm(int a_iFormIndex, object a_objData) { return null; }
-            public void ApplyProperties(object sender, PlugInPropertiesEventArgs e) { }
-            public PWStatusBarPanel[] StatusBarPanels { get { return null; } }
-            public PWToolBar[] ToolBars { get { return null; } }
-            public PWMenuItem[] MenuItems { get { return null; } }
-            public PWContextMenuItem[] ContextMenuItems(string a_strLoggerFamily, PWObject a_objPWObject) { return null; }
-            public PWTabPage[] PropertyPages { get { return null; } }
         }
 
         private static LoggerConfig Config(string a_strSite, string a_strFamily, string a_strPhone, string a_strVirtual)

@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using DalleRex.CommonData;
 using DalleRex.DataBaseLibrary;
 using DalleRex.Host;
 using DalleRex.PlugIn;
@@ -64,6 +66,30 @@ namespace DalleRex.Tests
         {
             MainForm.Dispose();
             try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// A plug-in of the tests: it keeps what is sent to it with "sentloggeddata" (the logging
+    /// function and its node). The host stand-in's plug-in gives it the members it does not use.
+    /// </summary>
+    public class Recorder : MobileDevicePlugIn, IPlugBI
+    {
+        public readonly List<ArrayList> Received = new List<ArrayList>();
+        public new string PlugID { get { return "Recorder"; } }
+
+        public new bool Exec(PlugCmd a_objCmd)
+        {
+            if (a_objCmd.Cmd == "sentloggeddata")
+            {
+                Received.Add((ArrayList)a_objCmd.ArgIn);
+            }
+            return true;
+        }
+
+        public List<LoggingFunction> Functions
+        {
+            get { return Received.ConvertAll(delegate (ArrayList a_arrArgs) { return (LoggingFunction)a_arrArgs[0]; }); }
         }
     }
 
