@@ -203,7 +203,7 @@ namespace DalleRex.Tests
                 Assert.True(objDb.RenamePWObject(objNorth, "Upper"));
                 Assert.Equal(new[] { "Flow.log.xml", "Upper.event.xml", "Upper.setup.xml" },
                     Directory.GetFiles(objHost.PathOf("Upper")).Select(Path.GetFileName).OrderBy(s => s));
-                foreach (string strFile in new[] { "Flow.log.xml", "Upper.setup.xml" })
+                foreach (string strFile in new[] { "Flow.log.xml", "Upper.setup.xml", "Upper.event.xml" })
                 {
                     XmlDocument objDoc = new XmlDocument();
                     objDoc.Load(objHost.PathOf("Upper", strFile));
@@ -277,10 +277,8 @@ namespace DalleRex.Tests
                 Assert.True(DataBase.ContainsLoggingFunctions(objDb.RootPWObject, objHostBI) && !DataBase.ContainsLoggingFunctions(objGroup, objHostBI));
                 Assert.True(DataBase.ContainsEvents(objSite, objHostBI) && !DataBase.ContainsEvents(objGroup, objHostBI));
                 Assert.True(DataBase.ContainsConfig(objSite, objHostBI) && !DataBase.ContainsConfig(objGroup, objHostBI));
-                PlugCmd objLocation = new PlugCmd(null, "DataBase", "getdatabaselocation", null), objGet = new PlugCmd(null, "DataBase", "getdatabase", null);
-                Assert.True(objHostBI.Execute(objLocation) && objHostBI.Execute(objGet));
-                Assert.Equal(objHost.Folder, objLocation.ArgOut);
-                Assert.Same(objDb, objGet.ArgOut);
+                Assert.Equal(objHost.Folder, objHost.Send("getdatabaselocation", null));
+                Assert.Same(objDb, objHost.Send("getdatabase", null));
             }
         }
     }

@@ -149,9 +149,11 @@ namespace DalleRex.CommonData
                 return "";
             }
             XmlDocument objDocument = new XmlDocument();
-            XmlElement objRoot = objDocument.CreateElement("EventData");
-            objRoot.SetAttribute("SiteName", m_strSiteName);
-            objDocument.AppendChild(objRoot);
+            // The blocks sit in a Site element whose ID names the site, as in the other site files,
+            // so that a rename of the site rewrites it.
+            XmlElement objRoot = objDocument.CreateElement("Site");
+            objRoot.SetAttribute("ID", m_strSiteName);
+            objDocument.AppendChild(objDocument.CreateElement("EventData")).AppendChild(objRoot);
             foreach (EventDataBlock objBlock in m_objEventDataBlocks)
             {
                 if (objBlock.EventDataEntries.Count == 0)
@@ -191,8 +193,8 @@ namespace DalleRex.CommonData
         {
             XmlDocument objDocument = new XmlDocument();
             objDocument.LoadXml(a_strXmlText);
-            XmlElement objRoot = objDocument.DocumentElement;
-            m_strSiteName = objRoot.GetAttribute("SiteName");
+            XmlElement objRoot = (XmlElement)objDocument.DocumentElement.SelectSingleNode("Site");
+            m_strSiteName = objRoot.GetAttribute("ID");
             m_objEventDataBlocks.Clear();
             foreach (XmlElement objBlockNode in objRoot.SelectNodes("Block"))
             {
