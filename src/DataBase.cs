@@ -657,6 +657,7 @@ namespace DalleRex.DataBaseLibrary
             {
                 objPWSiteObject = AddPWObject(objObjectData.FullDescription, ObjectType.LoggingFunction, objPWSiteObject);
             }
+            m_fileStructure.SaveFileStructure(DataBaseLocation, this);
             try
             {
                 TextWriter writer = new StreamWriter(strFileName);

@@ -275,6 +275,15 @@ namespace DalleRex.Tests
                 Assert.Equal("New site 0", objRead.SiteName);
                 Assert.Empty(Directory.GetDirectories(objHost.Root, "*New site*"));
 
+                // reopened, as at the next start: the site and its object are found again
+                using (MainForm frmReopened = new MainForm(new DataBase(objHost.Folder)))
+                {
+                    DataBase objReopened = (DataBase)frmReopened.Host.PlugIns[0];
+                    PWObject objSite = objReopened.Manager.FindObject("New site 0", ObjectType.Site, null, false);
+                    PWObject objAgain = objReopened.Manager.FindObject("Alarm settings", ObjectType.LoggingFunction, objSite, false);
+                    Assert.Equal(7, ((Settings)objReopened.GetLoggedObject(objAgain, typeof(Settings))).Level);
+                }
+
                 Answer.Press("btnOK");
                 Assert.Null(objHost.DataBase.GetLoggedObject(objNode.Parent, typeof(Settings)));
             }
