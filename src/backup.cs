@@ -287,7 +287,7 @@ namespace DalleRex.DataBaseLibrary
 				// Stop the timer to prevent backup from happening again until
 				// this backup is finished:
 				//
-				m_objTimer.Enabled = false;
+				m_objHost.MainForm.BeginInvoke( (System.Windows.Forms.MethodInvoker)delegate { m_objTimer.Enabled = false; } );
 
 				//
 				// Do the backup:
@@ -296,7 +296,7 @@ namespace DalleRex.DataBaseLibrary
 
 				lock (this) 
 				{
-					m_objTimer.Enabled = false;
+					m_objHost.MainForm.BeginInvoke( (System.Windows.Forms.MethodInvoker)delegate { m_objTimer.Enabled = false; } );
 					CopyDirectory(m_objDatabase.DataBaseLocation, m_strBackUpDirectory);
 					// Success is logged and LastBackup is advanced only after CopyDirectory
 					// returns. If the copy throws, the stamp keeps its old value.
