@@ -1,7 +1,7 @@
 /*
  * Stand-in for the DalleRex host program, which is not part of this library. It does the host's
- * part and no more: it creates the plug-ins, hands them this IHostBI, calls Init, opens the
- * database, carries PlugCmd commands between the plug-ins and shows their forms.
+ * part and no more: it creates the plug-ins, hands them this IHostBI, calls Init, carries PlugCmd
+ * commands between the plug-ins and shows their forms.
  */
 using System;
 using System.Collections;
@@ -20,7 +20,8 @@ namespace DalleRex.Host
         private Form m_objMainForm;
 
         /// <summary>
-        /// Creates the plug-ins on a_objDataBase, sets their Host, calls Init and opens the database.
+        /// Creates the plug-ins on a_objDataBase, sets their Host and calls Init. The main window
+        /// opens the database once it has read the plug-ins' menu items.
         /// </summary>
         public Host(DataBase a_objDataBase, Form a_objMainForm)
         {
@@ -35,7 +36,6 @@ namespace DalleRex.Host
                 objPlugIn.Host = this;
                 objPlugIn.Init();
             }
-            m_objDataBase.PopulateData(false);
         }
 
         public IList<IPlugBI> PlugIns { get { return m_objPlugIns; } }

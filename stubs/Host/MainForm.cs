@@ -38,6 +38,9 @@ namespace DalleRex.Host
             ToolStripMenuItem objTools = FindMenu("Tools");
             objTools.DropDownItems.Add("Options...", null, delegate { ShowOptions(); });
             FormClosed += delegate { m_objHost.Term(); };
+            // the plug-ins' menu items are there before the database is opened (the backup log
+            // of a copy started at the opening enables its item)
+            a_objDataBase.PopulateData(false);
         }
 
         public Host Host { get { return m_objHost; } }
