@@ -101,8 +101,11 @@ namespace DalleRex.Tests
             {
                 Backup objBackup = BackupOf(objHost);
                 ToolStripMenuItem objLogItem = LogMenuItem(objHost);
-                // LoadSettings found the copy due and started it; its log entry enables the menu item
+                // LoadSettings found the copy due and started it. The copy switched the timer off,
+                // and its log entry enables the menu item; it ends by storing LastBackup and
+                // switching the timer on again.
                 PumpUntil(() => objLogItem.Enabled);
+                PumpUntil(() => objBackup.AutoBackUpTimer.Enabled);
                 Assert.NotEmpty(Files(objHost.Folder));
                 Assert.Equal(Files(objHost.Folder), Files(BackupFolder(objHost.Root, false)));
                 Assert.StartsWith("Automatic backup Succeeded ", LogEntries().Single());
@@ -138,7 +141,10 @@ namespace DalleRex.Tests
                 // Still due: the timer's next tick tries again, ten more minutes on
                 Answer.Press("btnOK");
                 objBackup.AutoBackUpTimer.Interval = 500;
-                PumpUntil(() => objBackup.TimeOfCopy.TimeOfDay == new TimeSpan(1, 20, 0) && objBackup.AutoBackUpTimer.Enabled);
+                PumpUntil(() => objBackup.TimeOfCopy.TimeOfDay == new TimeSpan(1, 20, 0));
+                // the copy switched the timer off before its message; it ends by switching it on again
+                Application.DoEvents();
+                PumpUntil(() => objBackup.AutoBackUpTimer.Enabled);
                 objBackup.AutoBackUpTimer.Stop();
                 Assert.Equal(2, LogEntries().Length);
             }

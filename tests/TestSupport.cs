@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using DalleRex.CommonData;
@@ -62,10 +63,61 @@ namespace DalleRex.Tests
             return ((PlugCmd)arrResults[0]).ArgOut;
         }
 
+        /// <summary>
+        /// Ends what the test started, as the program does on close. A backup copy still running
+        /// ends first: the window thread is pumped for it, a box left open is closed and the backup
+        /// timer is kept off. Then the window closes, and the host ends its plug-ins.
+        /// </summary>
         public void Dispose()
         {
+            Answer.EndAll();
+            Backup objBackup = Host.PlugIns.OfType<Backup>().Single();
+            if (objBackup.Enabled)
+            {
+                System.Windows.Forms.Timer objCloser = new System.Windows.Forms.Timer();
+                objCloser.Interval = 50;
+                objCloser.Tick += delegate { CloseOtherForms(); };
+                objCloser.Start();
+                // done when for 300 ms no copy has held the plug-in and no box has been open
+                DateTime dtGiveUp = DateTime.Now.AddSeconds(20);
+                for (DateTime dtQuiet = DateTime.Now.AddMilliseconds(300); DateTime.Now < dtQuiet && DateTime.Now < dtGiveUp; Thread.Sleep(20))
+                {
+                    Application.DoEvents();
+                    objBackup.AutoBackUpTimer.Stop();
+                    if (CloseOtherForms() || !Monitor.TryEnter(objBackup))
+                    {
+                        dtQuiet = DateTime.Now.AddMilliseconds(300);
+                    }
+                    else
+                    {
+                        Monitor.Exit(objBackup);
+                    }
+                }
+                objCloser.Dispose();
+            }
+            objBackup.AutoBackUpTimer.Stop();
+            MainForm.Close();
             MainForm.Dispose();
             try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+
+        /// <summary>Closes the windows open beside the main one, each on its own thread; false when there are none.</summary>
+        private bool CloseOtherForms()
+        {
+            Form[] arrForms;
+            try
+            {
+                arrForms = Application.OpenForms.Cast<Form>().Where(frmOpen => frmOpen != MainForm).ToArray();
+            }
+            catch (InvalidOperationException)
+            {
+                return true;
+            }
+            foreach (Form frmForm in arrForms)
+            {
+                try { frmForm.BeginInvoke((MethodInvoker)frmForm.Close); } catch (InvalidOperationException) { }
+            }
+            return arrForms.Length > 0;
         }
     }
 
@@ -99,12 +151,21 @@ namespace DalleRex.Tests
     /// </summary>
     public static class Answer
     {
+        private static int s_iRound;
+
+        /// <summary>An answer still waiting when its test ends is dropped.</summary>
+        public static void EndAll()
+        {
+            Interlocked.Increment(ref s_iRound);
+        }
+
         public static Thread Press(string a_strButtonName)
         {
+            int iRound = s_iRound;
             Thread objThread = new Thread(delegate ()
             {
                 DateTime dtGiveUp = DateTime.Now.AddSeconds(20);
-                while (DateTime.Now < dtGiveUp)
+                while (DateTime.Now < dtGiveUp && iRound == Volatile.Read(ref s_iRound))
                 {
                     Thread.Sleep(50);
                     try
