@@ -136,6 +136,8 @@ namespace DalleRex.DataBaseLibrary
 				m_objDatabase.OnBuildDatabaseFinishEventHandler -= new BuildDatabaseFinishEventHandler( m_objDatabase_OnBuildDatabaseFinishEventHandler );
 			if( m_objLogFile != null )
 				m_objLogFile.OnLogFileInformationEventHandler -= new LogFileInformationEventHandler( m_objLogFile_OnLogFileInformationEventHandler );
+			// No copy is started once the plug-in has ended.
+			m_objTimer.Stop();
 		}
 
 		/// <summary>
