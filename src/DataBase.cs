@@ -335,6 +335,7 @@ namespace DalleRex.DataBaseLibrary
                 else
                 {
                     strLocation = (string)regDb.GetValue(m_Location);
+                    regDb.Close();
                 }
                 return strLocation;
             }
@@ -367,7 +368,10 @@ namespace DalleRex.DataBaseLibrary
             }
             RegistryKey regDbLoc = regSoftware.CreateSubKey(strDbLocPart);
             regDbLoc.SetValue(m_Location, a_strVal);
-            return (string)regDbLoc.GetValue(m_Location);
+            string strLocation = (string)regDbLoc.GetValue(m_Location);
+            regDbLoc.Close();
+            regSoftware.Close();
+            return strLocation;
         }
 
         public void SaveCEFileStructure()
@@ -432,7 +436,10 @@ namespace DalleRex.DataBaseLibrary
                 else
                 {
                     strDescription = Path.Combine(m_PDADataBaseDir, a_objPDAPWObject.Parent.FileInfo.FileName);
-                    CopyAndEditPDADataFile(Path.Combine(m_strDataBaseLoc, a_objPDAPWObject.Parent.FileInfo.FileName), strDescription, a_objPDAPWObject);
+                    if (!CopyAndEditPDADataFile(Path.Combine(m_strDataBaseLoc, a_objPDAPWObject.Parent.FileInfo.FileName), strDescription, a_objPDAPWObject))
+                    {
+                        throw new Exception(Language.srDataBaseCopyError);
+                    }
                 }
 
                 blnResult = true;
@@ -472,7 +479,8 @@ namespace DalleRex.DataBaseLibrary
                 catch
                 {
                     blnResult = false;
-                    Directory.Delete(f);
+                    if (Directory.Exists(f))
+                        Directory.Delete(f, true);
                 }
             }
             catch (Exception e)
@@ -616,9 +624,15 @@ namespace DalleRex.DataBaseLibrary
             if (a_objPWObject.DataObjectType == ObjectType.LoggingFunction)
             {
                 FileStream file = new FileStream(Path.Combine(GetSitePath(a_objPWObject), a_objPWObject.Name) + DATA_FILE_EXT, FileMode.Open);
-                System.Xml.Serialization.XmlSerializer serializerGenericObject = new System.Xml.Serialization.XmlSerializer(type);
-                objGeneric = serializerGenericObject.Deserialize(file) as ISaveableData;
-                file.Close();
+                try
+                {
+                    System.Xml.Serialization.XmlSerializer serializerGenericObject = new System.Xml.Serialization.XmlSerializer(type);
+                    objGeneric = serializerGenericObject.Deserialize(file) as ISaveableData;
+                }
+                finally
+                {
+                    file.Close();
+                }
             }
             else
             {
@@ -661,9 +675,15 @@ namespace DalleRex.DataBaseLibrary
             try
             {
                 TextWriter writer = new StreamWriter(strFileName);
-                System.Xml.Serialization.XmlSerializer serializerGenericObject = new System.Xml.Serialization.XmlSerializer(objObjectData.Type);
-                serializerGenericObject.Serialize(writer, objObjectData);
-                writer.Close();
+                try
+                {
+                    System.Xml.Serialization.XmlSerializer serializerGenericObject = new System.Xml.Serialization.XmlSerializer(objObjectData.Type);
+                    serializerGenericObject.Serialize(writer, objObjectData);
+                }
+                finally
+                {
+                    writer.Close();
+                }
                 if (this.OnDataUpdatedEventHandler != null)
                 {
                     this.OnDataUpdatedEventHandler(this, new PWObjectEventArgs(objPWSiteObject));
@@ -1050,7 +1070,10 @@ namespace DalleRex.DataBaseLibrary
                     }
                     else
                     {
-                        curLoggedData = objLoggedData;
+                        // The file that cannot be read is kept: saving the new block alone over it would lose its data.
+                        ModelessMessageBox.Show(string.Format("{0} {1}", Language.srLoggedDataError, strFileName),
+                            Language.srDataError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return false;
                     }
                     PWObject objPWSiteObject = null;
                     if (objPWLoggingObject.DataObjectType != ObjectType.Site)
@@ -1409,9 +1432,10 @@ namespace DalleRex.DataBaseLibrary
                     m_bSetEventData = false;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 m_bSetEventData = false;
+                ModelessMessageBox.Show(ex.Message, Language.srDataError, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -2301,9 +2325,11 @@ namespace DalleRex.DataBaseLibrary
                         MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                blnResult = false;
+                ModelessMessageBox.Show(ex.Message, Language.srDataError,
+                    MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
             }
             finally
             {
@@ -2425,7 +2451,7 @@ namespace DalleRex.DataBaseLibrary
             string strChannelName = strName;
             while (strName.Length > 0 && char.IsDigit(strName[strName.Length - 1]))
             {
-                strName = strName.Substring(0, strName.Length - 2).Trim();
+                strName = strName.Substring(0, strName.Length - 1).Trim();
             }
 
             while (strName.Length > 1 && char.IsDigit(strName[strName.Length - 2]) && (strName[strName.Length - 1].ToString().ToUpper() == "A" || strName[strName.Length - 1].ToString().ToUpper() == "B"))
@@ -3058,6 +3084,7 @@ namespace DalleRex.DataBaseLibrary
                             while (Manager.FindObject(description, ObjectType.Event, a_objSitePWObject, false) != null)
                             {
                                 i++;
+                                description = m_strEventsDescription + i.ToString();
                                 if (i > 3)
                                 {
                                     wasThereError = true;
@@ -3092,18 +3119,24 @@ namespace DalleRex.DataBaseLibrary
             XmlReader xReader = XmlReader.Create(inStream, settings);
             string siteName = "";
             bool hasVirtualSite = false;
-            while (xReader.Read())
+            try
             {
-                if (xReader.NodeType == XmlNodeType.Element
-                    && xReader.Name.ToLower() == "virtualsite")
+                while (xReader.Read())
                 {
-                    hasVirtualSite = Boolean.Parse(xReader.GetAttribute("HasVirtualSite"));
-                    siteName = xReader.GetAttribute("Name");
-                    break;// Important to increase performance
+                    if (xReader.NodeType == XmlNodeType.Element
+                        && xReader.Name.ToLower() == "virtualsite")
+                    {
+                        hasVirtualSite = Boolean.Parse(xReader.GetAttribute("HasVirtualSite"));
+                        siteName = xReader.GetAttribute("Name");
+                        break;// Important to increase performance
+                    }
                 }
             }
-            xReader.Close();
-            inStream.Close();
+            finally
+            {
+                xReader.Close();
+                inStream.Close();
+            }
             if (hasVirtualSite)
             {
                 CheckForVirtualConfig(sitePW, siteName);
@@ -3132,7 +3165,7 @@ namespace DalleRex.DataBaseLibrary
                 XmlReader dataReader = XmlReader.Create(inStream);
                 bool siteneedexame = true;
                 string siteName = "";
-                while (dataReader.Read() || siteneedexame)
+                while (siteneedexame && dataReader.Read())
                 {
                     if (dataReader.NodeType == XmlNodeType.Element)
                     {
@@ -3295,7 +3328,8 @@ namespace DalleRex.DataBaseLibrary
                             if (OnRemovePWObjectEventHandler != null)
                                 OnRemovePWObjectEventHandler(this, new PWObjectEventArgs(objLoggedDataNode));
 
-                            LoadSiteChildren(objAssosiatedSite, this.m_eSortType);
+                            // Only the renamed file is loaded again: the site's other nodes are still in the tree.
+                            LoadLoggedData(GetLoggingFunctionFilePath(objLoggedData), Path.GetFileName(GetLoggingFunctionFilePath(objLoggedData)), objAssosiatedSite);
                         }
                         ModelessMessageBox.Show(Language.srDataFormatedSuccessfully, Language.srFormatDataType, MessageBoxButtons.OK, MessageBoxIcon.None,
                             MessageBoxDefaultButton.Button1);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using DalleRex.CommonData;
 using DalleRex.DataBaseLibrary;
@@ -30,6 +31,11 @@ namespace DalleRex.Tests
                 WriteDeviceFunction(objHost, strSite, "Level", m_dtStart, 0.5);
                 Assert.True(objHost.DataBase.CopyCEData(objFile, ref blnAppended));
                 Assert.Equal(new[] { 0.5 }, Readings(objHost, strSite, "Level"));
+
+                // a file missing on the device is a failed copy
+                Thread objAnswer = Answer.Press("btnOK");
+                Assert.False(objHost.DataBase.CopyCEData(new PDAPWObject(ObjectType.LoggingFunction, "Gone.log.xml", objSite), ref blnAppended));
+                Assert.True(objAnswer.Join(5000));
             }
         }
 

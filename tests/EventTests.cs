@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using DalleRex.CommonData;
 using DalleRex.PlugIn;
 using Xunit;
@@ -94,6 +95,27 @@ namespace DalleRex.Tests
                 Assert.Equal(new List<string> { "Events", "Overflow Events 2", "Rain gauge Events 1" }, Children(objHost, "North"));
                 Assert.Equal(BlockType.RainGauge, Node(objHost, "North", "Rain gauge Events 1").CustomValues["EventDataType"]);
             }
+        }
+
+        [Fact]
+        public void EventFileThatCannotBeWrittenIsReported()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                Directory.CreateDirectory(objHost.PathOf("North", "North.event.xml"));
+                Thread objAnswer = Answer.Press("btnOK");
+                objHost.Send("saveeventdata", North());
+                Assert.True(objAnswer.Join(5000), "no box was shown");
+            }
+        }
+
+        [Fact]
+        public void ChannelIsTheNumberEndingTheName()
+        {
+            Assert.Equal("12", DalleRex.DataBaseLibrary.DataBase.GetChannelNumberFromDescription("Rain gauge Events 12"));
+            Assert.Equal("123", DalleRex.DataBaseLibrary.DataBase.GetChannelNumberFromDescription("Rain123"));
+            Assert.Equal("5", DalleRex.DataBaseLibrary.DataBase.GetChannelNumberFromDescription("5"));
+            Assert.Equal("1A", DalleRex.DataBaseLibrary.DataBase.GetChannelNumberFromDescription("Overflow Events 1A"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DalleRex.CommonData;
 using DalleRex.DataBaseLibrary;
@@ -91,6 +92,14 @@ namespace DalleRex.Tests
                     Assert.Equal(new double[] { 1.5, 2.5 }, objRead.DataBlocks[0].DataReadings);
                     Assert.Equal(new double[] { 3.0 }, objRead.DataBlocks[1].DataReadings);
                 }
+
+                // a file that cannot be read is kept, not replaced by the new block alone
+                File.WriteAllText(objHost.PathOf("North", "Flow1" + EXT), "<Logging");
+                Thread objAnswer = Answer.Press("btnOK");
+                ArrayList arrResults;
+                Assert.False(objHost.Host.ExecuteReturn(new PlugCmd(null, "DataBase", "saveloggeddata", objSecond), out arrResults));
+                Assert.True(objAnswer.Join(5000));
+                Assert.Equal("<Logging", File.ReadAllText(objHost.PathOf("North", "Flow1" + EXT)));
             }
         }
 
@@ -233,6 +242,7 @@ namespace DalleRex.Tests
                 LoggingFunction objFunction = Make("North", "Channel 3", m_dtStart, 1.0, 2.0);
                 objFunction.Type = new LoggingFunctionType(LoggingFunctionEnum.Undefined);
                 objHost.Send("saveloggeddata", objFunction);
+                objHost.Send("saveloggeddata", Make("North", "Level", m_dtStart, 4.0));
                 objFunction.Type = new LoggingFunctionType(LoggingFunctionEnum.Depth);
                 objFunction.DataUnits = new DataUnitsType(DataUnitsEnum.mbar);
 
@@ -241,7 +251,7 @@ namespace DalleRex.Tests
 
                 Assert.False(File.Exists(objHost.PathOf("North", "Channel 3" + EXT)));
                 PWObject objNode = Node(objHost, "North", "Depth 3");
-                Assert.Single(objNode.Parent.Children);
+                Assert.Equal(new[] { "Level", "Depth 3" }, objNode.Parent.Children.Cast<PWObject>().Select(o => o.Name));
                 foreach (LoggingFunction objRead in new LoggingFunction[] { (LoggingFunction)objHost.Send("getloggeddata", objNode),
                     objHost.DataBase.GetLoggingFunction(objNode, true) })
                 {

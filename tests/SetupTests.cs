@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DalleRex.CommonData;
 using DalleRex.DataBaseLibrary;
 using DalleRex.Host;
@@ -83,6 +84,17 @@ namespace DalleRex.Tests
                 new ArrayList { objFunction, a_strSite }), out arrOut));
         }
 
+        /// <summary>Saves the site's events: one entry in a block of unknown type.</summary>
+        private static void SaveEvents(TestHost a_objHost, string a_strSite)
+        {
+            EventData objEvents = new EventData();
+            objEvents.SiteName = a_strSite;
+            EventDataBlock objBlock = new EventDataBlock(EventDataBlockTypes.Unknown, "1");
+            objBlock.AddEvent(new EventEntry(new DateTime(2020, 1, 1), 1));
+            objEvents.SetEventDataBlock(objBlock);
+            a_objHost.DataBase.AddEventData(objEvents);
+        }
+
         [Fact]
         public void SetConfigDataWritesTheSetupAndTakesTheSiteDetails()
         {
@@ -139,6 +151,27 @@ namespace DalleRex.Tests
                     Assert.Contains(objAgain, objAgain.ReferencedParent.ReferencedChildren);
                     Assert.Equal("Flow", Child(objAgain, ObjectType.LoggingFunction).Name);
                 }
+            }
+        }
+
+        [Fact]
+        public void ReopeningLoadsADataFileWithoutSiteElementAndASecondEventFile()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                objHost.DataBase.SetConfigData(Config("Alpha", "FamA", "0123", "Alpha V"), true);
+                File.WriteAllText(objHost.PathOf("Alpha", "Notes.log.xml"), "<Notes />");
+                SaveEvents(objHost, "Alpha");
+                File.Copy(objHost.PathOf("Alpha", "Alpha.event.xml"), objHost.PathOf("Alpha", "Other.event.xml"));
+
+                // off the window's thread, so that a load that hangs or waits on a box fails the test
+                Thread objLoad = new Thread(() => objHost.DataBase.PopulateData(true));
+                objLoad.IsBackground = true;
+                objLoad.Start();
+                Assert.True(objLoad.Join(10000), "the load did not end");
+                PWObject objAlpha = Site(objHost.DataBase, "Alpha");
+                Assert.NotNull(objHost.DataBase.FindObject("Notes", ObjectType.LoggingFunction, objAlpha, false));
+                Assert.Equal(new[] { "Events", "Events1" }, objAlpha.Children.Cast<PWObject>().Where(o => o.DataObjectType == ObjectType.Event).Select(o => o.Name));
             }
         }
 
@@ -211,12 +244,7 @@ namespace DalleRex.Tests
                 objHost.DataBase.SetConfigData(Config("Alpha", "FamA", "0123", null));
                 SaveLoggingFunction(objHost, "Flow", "Alpha V", "Alpha");
                 SaveLoggingFunction(objHost, "Level", "Alpha", "Alpha");
-                EventData objEvents = new EventData();
-                objEvents.SiteName = "Alpha";
-                EventDataBlock objBlock = new EventDataBlock(EventDataBlockTypes.Unknown, "1");
-                objBlock.AddEvent(new EventEntry(new DateTime(2020, 1, 1), 1));
-                objEvents.SetEventDataBlock(objBlock);
-                objHost.DataBase.AddEventData(objEvents);
+                SaveEvents(objHost, "Alpha");
                 string strEventFile = objHost.PathOf("Alpha", "Alpha.event.xml");
                 File.WriteAllText(strEventFile, File.ReadAllText(strEventFile).Replace("\"Alpha\"", "\"Alpha V\""));
 

@@ -210,10 +210,10 @@ namespace DalleRex.Tests
                     Assert.Equal("Upper", objDoc.GetElementsByTagName("Site")[0].Attributes["ID"].Value);
                 }
 
-                // Refused: a name in use (box), illegal characters (quietly), the root and a site's file (box)
+                // Refused, each with a box: a name in use, illegal characters, the root and a site's file
                 PWObject objFlow = objDb.FindObject("Flow", ObjectType.LoggingFunction, objNorth, false);
                 Answered("btnOK", () => Assert.False(objDb.RenamePWObject(objNorth, "South")));
-                Assert.False(objDb.RenamePWObject(objNorth, "a:b"));
+                Answered("btnOK", () => Assert.False(objDb.RenamePWObject(objNorth, "a:b")));
                 Answered("btnOK", () => Assert.False(objDb.RenamePWObject(objDb.RootPWObject, "Top")));
                 Answered("btnOK", () => Assert.False(objDb.RenamePWObject(objFlow, "Level")));
                 Assert.Equal("Upper", objNorth.Name);
