@@ -81,6 +81,15 @@ namespace DalleRex.Tests
                 Assert.Equal("North pump,South tank", Names(objRead.MatchingSites));
                 Assert.Same(Site(objDb, "North pump"), objRead.MatchingSites.Find(p => p.Name == "North pump"));
 
+                // a copy's sites and listeners are its own
+                bool blnTold = false;
+                objRead.PropertyChanged += delegate { blnTold = true; };
+                DynamicGroup objCopy = objRead.ShallowCopy();
+                objCopy.MatchingSites.Clear();
+                objCopy.Name = "Copy";
+                Assert.False(blnTold);
+                Assert.Equal("North pump,South tank", Names(objRead.MatchingSites));
+
                 Assert.True(objDb.ViewExists(objView));
                 Assert.True(objDb.RemoveView(objView));
                 Assert.False(objDb.RemoveView(objView));

@@ -85,9 +85,12 @@ namespace DalleRex.DataBaseLibrary.DynamicGroups
         /// <returns>A copy of this group.</returns>
         public DynamicGroup ShallowCopy()
         {
-            // MemberwiseClone shares the MatchingSites list and the Statement object with the
-            // original, and it also carries over the PropertyChanged subscribers.
-            return (DynamicGroup)this.MemberwiseClone();
+            // MemberwiseClone shares the Statement object with the original; the copy gets its own
+            // empty MatchingSites list and none of the original's PropertyChanged subscribers.
+            DynamicGroup other = (DynamicGroup)this.MemberwiseClone();
+            other.MatchingSites = new List<PWObject>();
+            other.PropertyChanged = null;
+            return other;
         }
 
         public DynamicGroup DeepCopy()
