@@ -190,7 +190,7 @@ namespace DalleRex.DataBaseLibrary
 
 
                     viewInDB.IsExpanded = newView.IsExpanded;
-                    viewInDB.Statement = newView.Statement.DeepCopy();
+                    viewInDB.Statement = newView.Statement == null ? null : newView.Statement.DeepCopy();
                 }
                 else
                 {

@@ -283,8 +283,8 @@ namespace DalleRex.DataBaseLibrary
                                           };
                 dynamisGroups.ForEach(view =>
                 {
-                    bool result;
-                    view.Statement.ExecuteStatement(values, out result);
+                    bool result = false;
+                    if (view.HasStatement) view.Statement.ExecuteStatement(values, out result);
                     if (result && !view.MatchingSites.Contains(pwsite)) // match found
                     {
                         matchfound = true;

@@ -98,6 +98,20 @@ namespace DalleRex.Tests
         }
 
         [Fact]
+        public void AViewWithoutStatementMatchesNoSiteAndIsReadBack()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                DataBase objDb = objHost.DataBase;
+                Assert.True(objDb.AddView(new DynamicGroup("Empty")));
+                objDb.AddPWObject("North well", ObjectType.Site, objDb.RootPWObject, true);
+                objDb.UpdateViews(new List<DynamicGroup>(objDb.Views));
+                objDb.PopulateData(true);
+                Assert.Empty(Assert.Single(objDb.Views).MatchingSites);
+            }
+        }
+
+        [Fact]
         public void UpdateViewsRemovesRenamesAndAddsWithTheirEvents()
         {
             using (TestHost objHost = new TestHost())
