@@ -3505,8 +3505,7 @@ namespace DalleRex.DataBaseLibrary
                     }
                 case "savedatabase":
                     {
-                        m_fileStructure.SaveFileStructure(DataBaseLocation, this);
-                        blnResult = true;
+                        blnResult = m_fileStructure.SaveFileStructure(DataBaseLocation, this);
                         break;
                     }
                 case "containsloggingfunctions":

@@ -73,8 +73,9 @@ namespace DalleRex.DataBaseLibrary
 			return null; // return null to continue recursion.
 		}
 
-		internal void SaveFileStructure(string databaseLocation, DataBase db)
+		internal bool SaveFileStructure(string databaseLocation, DataBase db)
 		{
+			bool bSaved = true;
 			FileStructureLock.AcquireWriterLock(System.Threading.Timeout.Infinite);
 			try
 			{
@@ -131,13 +132,17 @@ namespace DalleRex.DataBaseLibrary
 					File.Move(strFullPathWriter, path);
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				bSaved = false;
+				ApplicationLog.Instance.Error(e);
+				ModelessMessageBox.Show("SaveFileStructure\r\n" + e.Message);
 			}
 			finally
 			{
 				FileStructureLock.ReleaseWriterLock();
 			}
+			return bSaved;
 		}
 
 		private static void SaveChildStatements(XmlTextWriter tw, IEnumerable<StatementOperation> children)

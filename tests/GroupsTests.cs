@@ -112,6 +112,21 @@ namespace DalleRex.Tests
         }
 
         [Fact]
+        public void AFailedSaveIsShownAndReportedToTheCaller()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                DynamicGroup objView = new DynamicGroup("No field");
+                objView.Statement = new Statement(null, Operation.GetOperation(OperationType.Equals, false), "x");
+                objHost.DataBase.AddView(objView);
+                ArrayList arrResults;
+                Thread objAnswer = Answer.Press("btnOK");
+                Assert.False(objHost.Host.ExecuteReturn(new PlugCmd(null, "DataBase", "savedatabase", null), out arrResults));
+                Assert.True(objAnswer.Join(5000), "no box was shown");
+            }
+        }
+
+        [Fact]
         public void UpdateViewsRemovesRenamesAndAddsWithTheirEvents()
         {
             using (TestHost objHost = new TestHost())
