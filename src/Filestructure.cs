@@ -84,48 +84,54 @@ namespace DalleRex.DataBaseLibrary
 					if (!Directory.Exists(databaseLocation)) Directory.CreateDirectory(databaseLocation);
                     string strFullPathWriter = Path.Combine(databaseLocation, "TempFileStructure.xml");
 					XmlTextWriter objWriter = new XmlTextWriter(strFullPathWriter, null);
-					objWriter.Formatting = Formatting.Indented;
-
-					objWriter.WriteStartDocument();
-
-					objWriter.WriteStartElement(FS_ROOT);
-					objWriter.WriteAttributeString("xmlns", m_strXmlNs);
-                    objWriter.WriteAttributeString(FS_VERSION, Version.ToString());
-
-					objWriter.WriteStartElement(FS_Views);
-					foreach (DynamicGroup view in db.Views)
+					try
 					{
-						objWriter.WriteStartElement(FS_View);
-						objWriter.WriteAttributeString(FS_ID, view.ID.ToString());
-						objWriter.WriteAttributeString(FS_NAME, view.Name);
-						objWriter.WriteAttributeString(FS_EXPANDED, view.IsExpanded.ToString());
+						objWriter.Formatting = Formatting.Indented;
 
-						if (view.Statement != null)
+						objWriter.WriteStartDocument();
+
+						objWriter.WriteStartElement(FS_ROOT);
+						objWriter.WriteAttributeString("xmlns", m_strXmlNs);
+						objWriter.WriteAttributeString(FS_VERSION, Version.ToString());
+
+						objWriter.WriteStartElement(FS_Views);
+						foreach (DynamicGroup view in db.Views)
 						{
-							objWriter.WriteStartElement(FS_Statement);
-							objWriter.WriteAttributeString(FS_Field, view.Statement.SelectedField.FieldType.ToString());
-							objWriter.WriteAttributeString(FS_Operation, view.Statement.SelectedOperation.OperationType.ToString());
-							objWriter.WriteAttributeString(FS_Inverse, view.Statement.SelectedOperation.InverseOperation.ToString());
-							objWriter.WriteAttributeString(FS_Criteria, view.Statement.Criteria);
-							SaveChildStatements(objWriter, view.Statement.ChildStatements);
+							objWriter.WriteStartElement(FS_View);
+							objWriter.WriteAttributeString(FS_ID, view.ID.ToString());
+							objWriter.WriteAttributeString(FS_NAME, view.Name);
+							objWriter.WriteAttributeString(FS_EXPANDED, view.IsExpanded.ToString());
+
+							if (view.Statement != null)
+							{
+								objWriter.WriteStartElement(FS_Statement);
+								objWriter.WriteAttributeString(FS_Field, view.Statement.SelectedField.FieldType.ToString());
+								objWriter.WriteAttributeString(FS_Operation, view.Statement.SelectedOperation.OperationType.ToString());
+								objWriter.WriteAttributeString(FS_Inverse, view.Statement.SelectedOperation.InverseOperation.ToString());
+								objWriter.WriteAttributeString(FS_Criteria, view.Statement.Criteria);
+								SaveChildStatements(objWriter, view.Statement.ChildStatements);
+								objWriter.WriteEndElement();
+								SaveChildStatements(objWriter, view.Statement.RightHandStatements);
+							}
 							objWriter.WriteEndElement();
-							SaveChildStatements(objWriter, view.Statement.RightHandStatements);
 						}
 						objWriter.WriteEndElement();
+					
+						objWriter.WriteStartElement(FS_TREE);
+						objWriter.WriteAttributeString(FS_EXPANDED, db.RootPWObject.IsExpanded.ToString());
+						db.RecurseObjects(SaveFileStructurePWObject, db.RootPWObject, objWriter, true);
+						objWriter.WriteEndElement();
+					
+						objWriter.WriteEndElement();
+
+						objWriter.WriteEndDocument();
+
+						objWriter.Flush();
 					}
-					objWriter.WriteEndElement();
-					
-					objWriter.WriteStartElement(FS_TREE);
-					objWriter.WriteAttributeString(FS_EXPANDED, db.RootPWObject.IsExpanded.ToString());
-					db.RecurseObjects(SaveFileStructurePWObject, db.RootPWObject, objWriter, true);
-					objWriter.WriteEndElement();
-					
-					objWriter.WriteEndElement();
-
-					objWriter.WriteEndDocument();
-
-					objWriter.Flush();
-					objWriter.Close();
+					finally
+					{
+						objWriter.Close();
+					}
                     var path = Path.Combine(databaseLocation, XML_FILE_STRUCTURE);
 					if (File.Exists(path))
 						File.Delete(path);
