@@ -200,54 +200,60 @@ namespace DalleRex.DataBaseLibrary
 				{
 					PWObject pwParent = pwRoot;
 					FileStream fileStream = new FileStream(strFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-					XmlReader xmlReader = XmlReader.Create(fileStream);
-					bool bMoveNext = true;
-					while (bMoveNext)
+					try
 					{
-						try
+						XmlReader xmlReader = XmlReader.Create(fileStream);
+						bool bMoveNext = true;
+						while (bMoveNext)
 						{
-							bMoveNext = xmlReader.Read();
-						}
-						catch
-						{
-							xmlReader.ReadOuterXml(); // read past the unreadable node.
-							bMoveNext = true; // a node has potentially been skipped so reset and continue.
-							continue;
-						}
-						if (xmlReader.NodeType == XmlNodeType.Element)
-						{
-							switch (xmlReader.Name)
+							try
 							{
-								case FS_SITE:
-									sites.Add(
-									AddSite(xmlReader, pwParent)
-									);
-									break;
-								case FS_GROUP:
-									sites.AddRange(AddGroup(xmlReader, pwParent));
-									break;
-								case FS_ROOT:
-									string strExpanded = xmlReader.GetAttribute(FS_EXPANDED);
-									if (strExpanded != null)
-									{
-										pwParent.IsExpanded = bool.Parse(strExpanded);
-									}
-									if (!int.TryParse(xmlReader.GetAttribute(FS_VERSION), out iFSVersion))
-									{
-										iFSVersion = 0; // Version 0.
-									}
-									break;
-								case FS_Views:
-									views = AddViews(xmlReader);
-									break;
-								case FS_TREE:
-									pwParent.IsExpanded = bool.Parse(xmlReader.GetAttribute(FS_EXPANDED));
-									break;
+								bMoveNext = xmlReader.Read();
+							}
+							catch
+							{
+								xmlReader.ReadOuterXml(); // read past the unreadable node.
+								bMoveNext = true; // a node has potentially been skipped so reset and continue.
+								continue;
+							}
+							if (xmlReader.NodeType == XmlNodeType.Element)
+							{
+								switch (xmlReader.Name)
+								{
+									case FS_SITE:
+										sites.Add(
+										AddSite(xmlReader, pwParent)
+										);
+										break;
+									case FS_GROUP:
+										sites.AddRange(AddGroup(xmlReader, pwParent));
+										break;
+									case FS_ROOT:
+										string strExpanded = xmlReader.GetAttribute(FS_EXPANDED);
+										if (strExpanded != null)
+										{
+											pwParent.IsExpanded = bool.Parse(strExpanded);
+										}
+										if (!int.TryParse(xmlReader.GetAttribute(FS_VERSION), out iFSVersion))
+										{
+											iFSVersion = 0; // Version 0.
+										}
+										break;
+									case FS_Views:
+										views = AddViews(xmlReader);
+										break;
+									case FS_TREE:
+										pwParent.IsExpanded = bool.Parse(xmlReader.GetAttribute(FS_EXPANDED));
+										break;
+								}
 							}
 						}
+						xmlReader.Close();
 					}
-					xmlReader.Close();
-					fileStream.Close();
+					finally
+					{
+						fileStream.Close();
+					}
 
                     RunViewMatch(views, sites, false);
 					db.AddPWObjectTree(pwParent);
