@@ -267,7 +267,7 @@ namespace DalleRex.DataBaseLibrary
 			{
 				File.Copy(strFileName, strFileName + ".backup", true);
 				File.Delete(strFileName);
-				ApplicationLog.Instance.Error(new Exception(string.Format("{0}: {1},{2}", Language.srFailedToLoad, strFileName, pwRoot, xmlex)));
+				ApplicationLog.Instance.Error(new Exception(string.Format("{0}: {1},{2},{3}", Language.srFailedToLoad, strFileName, pwRoot, xmlex)));
 				ModelessMessageBox.Show(string.Format("{0}: {1}", Language.srFailedToLoad, strFileName));
 			}
 			catch (Exception e)
@@ -492,7 +492,7 @@ namespace DalleRex.DataBaseLibrary
 				{
 					File.Copy(strFilePath, strFilePath + ".backup", true);
 					File.Delete(strFilePath);
-					ApplicationLog.Instance.Error(new Exception(string.Format("{0}: {1},{2}", Language.srFailedToLoad, strFilePath, pwObject.PhoneNumber, xmlex)));
+					ApplicationLog.Instance.Error(new Exception(string.Format("{0}: {1},{2},{3}", Language.srFailedToLoad, strFilePath, pwObject.PhoneNumber, xmlex)));
 					ModelessMessageBox.Show(string.Format("{0}: {1}", Language.srFailedToLoad, strFilePath));
 				}
 			}
