@@ -85,6 +85,8 @@ namespace DalleRex.DataBaseLibrary
 
 		public override int GetHashCode()
 		{
+			if (m_eType != GapFillMethod.eType.copy)
+				return (int)m_eType; // only a copy is compared by its dates
 			return this.m_FillFromDate.GetHashCode() * this.m_ToDate.GetHashCode() * this.m_CopiedFromDate.GetHashCode();
 		}
 
