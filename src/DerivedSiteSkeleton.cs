@@ -141,7 +141,9 @@ namespace DalleRex.DataBaseLibrary
 			m_SourceLoggingFunctionSkeletons.Clear();
 
 			while (!Done) {
-				strLine = streamReader.ReadLine().Trim();
+				strLine = streamReader.ReadLine();
+				if (strLine == null) break; // the file ends early
+				strLine = strLine.Trim();
 				Done = strLine.StartsWith("</LoggingFunctions");
 				if (strLine.StartsWith("<LoggingFunction")) {
 					strSplit = strLine.Split('=');

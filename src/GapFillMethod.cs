@@ -130,7 +130,9 @@ namespace DalleRex.DataBaseLibrary
 		public void Load(StreamReader streamReader)
 		{
 			int index = 0; // 0;
-			string[] splits = streamReader.ReadLine().Trim().Split(new char[] { '=' });
+			string strLine = streamReader.ReadLine();
+			if (strLine == null) return; // the file ends before it: the defaults stay
+			string[] splits = strLine.Trim().Split(new char[] { '=' });
 			++index; // 1;
 			m_eType = (GapFillMethod.eType)Enum.Parse(typeof(GapFillMethod.eType), DataBase.GetQuotedValue(splits[index]));
 			++index; // 2;
