@@ -411,14 +411,15 @@ namespace DalleRex.DataBaseLibrary
 		
 		private void btnBrowse_Click(object sender, System.EventArgs e)
 		{
-			FolderBrowserDialog dialog = new FolderBrowserDialog();
-
-			dialog.SelectedPath = DatabaseLocation;
-
-			if ( dialog.ShowDialog() == DialogResult.OK )
+			using (FolderBrowserDialog dialog = new FolderBrowserDialog())
 			{
-				DatabaseLocation = dialog.SelectedPath;
-				txtPath.Text = DatabaseLocation;
+				dialog.SelectedPath = DatabaseLocation;
+
+				if ( dialog.ShowDialog() == DialogResult.OK )
+				{
+					DatabaseLocation = dialog.SelectedPath;
+					txtPath.Text = DatabaseLocation;
+				}
 			}
 		}
 
