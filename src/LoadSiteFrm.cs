@@ -232,48 +232,57 @@ namespace DalleRex.DataBaseLibrary
 
 				// Stops at the first element named site, in any letter case; once an ID is read,
 				// every branch below returns or reads to the end of the file.
-				while(reader.Read() && site.Length == 0)
+				try
 				{
-					if(reader.Name.ToLower() == "site")
+					while(reader.Read() && site.Length == 0)
 					{
-						site = reader.GetAttribute("ID");
-
-						string family = "";
-
-						// A site element without an ID rejects the whole file.
-						if (site == null || site.Length == 0)
+						if(reader.Name.ToLower() == "site")
 						{
-							reader.Close();
-							return null;
-						}
-                        
-						if(m_Family.Length == 0)
-						{
-							reader.Close();
-							return new LoggerSite(site, fileName, "");
-						}
+							site = reader.GetAttribute("ID");
 
-						// With a family filter, the rest of the file is scanned for the first
-						// loggerconfig element; a missing LoggerFamily counts as empty and so
-						// never matches a non-empty filter.
-						while(reader.Read())
-						{
-                            if(reader.Name.ToLower() == "loggerconfig")
-                            {
-								family = reader.GetAttribute("LoggerFamily");
-								if (family == null) family = "";
-								
+							string family = "";
+
+							// A site element without an ID rejects the whole file.
+							if (site == null || site.Length == 0)
+							{
 								reader.Close();
-
-                                if (String.Compare(family, m_Family, true) == 0)
-								{
-									return new LoggerSite(site, fileName, family);
-								}
-
 								return null;
+							}
+                        
+							if(m_Family.Length == 0)
+							{
+								reader.Close();
+								return new LoggerSite(site, fileName, "");
+							}
+
+							// With a family filter, the rest of the file is scanned for the first
+							// loggerconfig element; a missing LoggerFamily counts as empty and so
+							// never matches a non-empty filter.
+							while(reader.Read())
+							{
+								if(reader.Name.ToLower() == "loggerconfig")
+								{
+									family = reader.GetAttribute("LoggerFamily");
+									if (family == null) family = "";
+								
+									reader.Close();
+
+									if (String.Compare(family, m_Family, true) == 0)
+									{
+										return new LoggerSite(site, fileName, family);
+									}
+
+									return null;
+								}
 							}
 						}
 					}
+				}
+				catch (XmlException)
+				{
+					// A file that is not well-formed is no setup file: it is skipped and the scan goes on.
+					reader.Close();
+					return null;
 				}
 				// Reached when no site element was found, or when a site had an ID but no
 				// loggerconfig followed; the file still counts, named from the path ahead of the
