@@ -208,6 +208,8 @@ namespace DalleRex.DataBaseLibrary
 
 		private void LoadSiteFrm_Load(object sender, EventArgs e)
 		{
+			// Load runs at each ShowDialog: the rows of an earlier call go first.
+			m_lvSites.Items.Clear();
 			foreach (LoggerSite ls in m_Sites)
 			{
 				ListViewItem item = m_lvSites.Items.Add(ls.Name);
