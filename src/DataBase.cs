@@ -190,7 +190,7 @@ namespace DalleRex.DataBaseLibrary
 
 
                     viewInDB.IsExpanded = newView.IsExpanded;
-                    viewInDB.Statement = newView.Statement.DeepCopy();
+                    viewInDB.Statement = newView.Statement == null ? null : newView.Statement.DeepCopy();
                 }
                 else
                 {
@@ -3539,8 +3539,7 @@ namespace DalleRex.DataBaseLibrary
                     }
                 case "savedatabase":
                     {
-                        m_fileStructure.SaveFileStructure(DataBaseLocation, this);
-                        blnResult = true;
+                        blnResult = m_fileStructure.SaveFileStructure(DataBaseLocation, this);
                         break;
                     }
                 case "containsloggingfunctions":

@@ -73,8 +73,9 @@ namespace DalleRex.DataBaseLibrary
 			return null; // return null to continue recursion.
 		}
 
-		internal void SaveFileStructure(string databaseLocation, DataBase db)
+		internal bool SaveFileStructure(string databaseLocation, DataBase db)
 		{
+			bool bSaved = true;
 			FileStructureLock.AcquireWriterLock(System.Threading.Timeout.Infinite);
 			try
 			{
@@ -83,61 +84,71 @@ namespace DalleRex.DataBaseLibrary
 					if (!Directory.Exists(databaseLocation)) Directory.CreateDirectory(databaseLocation);
                     string strFullPathWriter = Path.Combine(databaseLocation, "TempFileStructure.xml");
 					XmlTextWriter objWriter = new XmlTextWriter(strFullPathWriter, null);
-					objWriter.Formatting = Formatting.Indented;
-
-					objWriter.WriteStartDocument();
-
-					objWriter.WriteStartElement(FS_ROOT);
-					objWriter.WriteAttributeString("xmlns", m_strXmlNs);
-                    objWriter.WriteAttributeString(FS_VERSION, Version.ToString());
-
-					objWriter.WriteStartElement(FS_Views);
-					foreach (DynamicGroup view in db.Views)
+					try
 					{
-						objWriter.WriteStartElement(FS_View);
-						objWriter.WriteAttributeString(FS_ID, view.ID.ToString());
-						objWriter.WriteAttributeString(FS_NAME, view.Name);
-						objWriter.WriteAttributeString(FS_EXPANDED, view.IsExpanded.ToString());
+						objWriter.Formatting = Formatting.Indented;
 
-						if (view.Statement != null)
+						objWriter.WriteStartDocument();
+
+						objWriter.WriteStartElement(FS_ROOT);
+						objWriter.WriteAttributeString("xmlns", m_strXmlNs);
+						objWriter.WriteAttributeString(FS_VERSION, Version.ToString());
+
+						objWriter.WriteStartElement(FS_Views);
+						foreach (DynamicGroup view in db.Views)
 						{
-							objWriter.WriteStartElement(FS_Statement);
-							objWriter.WriteAttributeString(FS_Field, view.Statement.SelectedField.FieldType.ToString());
-							objWriter.WriteAttributeString(FS_Operation, view.Statement.SelectedOperation.OperationType.ToString());
-							objWriter.WriteAttributeString(FS_Inverse, view.Statement.SelectedOperation.InverseOperation.ToString());
-							objWriter.WriteAttributeString(FS_Criteria, view.Statement.Criteria);
-							SaveChildStatements(objWriter, view.Statement.ChildStatements);
+							objWriter.WriteStartElement(FS_View);
+							objWriter.WriteAttributeString(FS_ID, view.ID.ToString());
+							objWriter.WriteAttributeString(FS_NAME, view.Name);
+							objWriter.WriteAttributeString(FS_EXPANDED, view.IsExpanded.ToString());
+
+							if (view.Statement != null)
+							{
+								objWriter.WriteStartElement(FS_Statement);
+								objWriter.WriteAttributeString(FS_Field, view.Statement.SelectedField.FieldType.ToString());
+								objWriter.WriteAttributeString(FS_Operation, view.Statement.SelectedOperation.OperationType.ToString());
+								objWriter.WriteAttributeString(FS_Inverse, view.Statement.SelectedOperation.InverseOperation.ToString());
+								objWriter.WriteAttributeString(FS_Criteria, view.Statement.Criteria);
+								SaveChildStatements(objWriter, view.Statement.ChildStatements);
+								objWriter.WriteEndElement();
+								SaveChildStatements(objWriter, view.Statement.RightHandStatements);
+							}
 							objWriter.WriteEndElement();
-							SaveChildStatements(objWriter, view.Statement.RightHandStatements);
 						}
 						objWriter.WriteEndElement();
+					
+						objWriter.WriteStartElement(FS_TREE);
+						objWriter.WriteAttributeString(FS_EXPANDED, db.RootPWObject.IsExpanded.ToString());
+						db.RecurseObjects(SaveFileStructurePWObject, db.RootPWObject, objWriter, true);
+						objWriter.WriteEndElement();
+					
+						objWriter.WriteEndElement();
+
+						objWriter.WriteEndDocument();
+
+						objWriter.Flush();
 					}
-					objWriter.WriteEndElement();
-					
-					objWriter.WriteStartElement(FS_TREE);
-					objWriter.WriteAttributeString(FS_EXPANDED, db.RootPWObject.IsExpanded.ToString());
-					db.RecurseObjects(SaveFileStructurePWObject, db.RootPWObject, objWriter, true);
-					objWriter.WriteEndElement();
-					
-					objWriter.WriteEndElement();
-
-					objWriter.WriteEndDocument();
-
-					objWriter.Flush();
-					objWriter.Close();
+					finally
+					{
+						objWriter.Close();
+					}
                     var path = Path.Combine(databaseLocation, XML_FILE_STRUCTURE);
 					if (File.Exists(path))
 						File.Delete(path);
 					File.Move(strFullPathWriter, path);
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				bSaved = false;
+				ApplicationLog.Instance.Error(e);
+				ModelessMessageBox.Show("SaveFileStructure\r\n" + e.Message);
 			}
 			finally
 			{
 				FileStructureLock.ReleaseWriterLock();
 			}
+			return bSaved;
 		}
 
 		private static void SaveChildStatements(XmlTextWriter tw, IEnumerable<StatementOperation> children)
@@ -189,54 +200,60 @@ namespace DalleRex.DataBaseLibrary
 				{
 					PWObject pwParent = pwRoot;
 					FileStream fileStream = new FileStream(strFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-					XmlReader xmlReader = XmlReader.Create(fileStream);
-					bool bMoveNext = true;
-					while (bMoveNext)
+					try
 					{
-						try
+						XmlReader xmlReader = XmlReader.Create(fileStream);
+						bool bMoveNext = true;
+						while (bMoveNext)
 						{
-							bMoveNext = xmlReader.Read();
-						}
-						catch
-						{
-							xmlReader.ReadOuterXml(); // read past the unreadable node.
-							bMoveNext = true; // a node has potentially been skipped so reset and continue.
-							continue;
-						}
-						if (xmlReader.NodeType == XmlNodeType.Element)
-						{
-							switch (xmlReader.Name)
+							try
 							{
-								case FS_SITE:
-									sites.Add(
-									AddSite(xmlReader, pwParent)
-									);
-									break;
-								case FS_GROUP:
-									sites.AddRange(AddGroup(xmlReader, pwParent));
-									break;
-								case FS_ROOT:
-									string strExpanded = xmlReader.GetAttribute(FS_EXPANDED);
-									if (strExpanded != null)
-									{
-										pwParent.IsExpanded = bool.Parse(strExpanded);
-									}
-									if (!int.TryParse(xmlReader.GetAttribute(FS_VERSION), out iFSVersion))
-									{
-										iFSVersion = 0; // Version 0.
-									}
-									break;
-								case FS_Views:
-									views = AddViews(xmlReader);
-									break;
-								case FS_TREE:
-									pwParent.IsExpanded = bool.Parse(xmlReader.GetAttribute(FS_EXPANDED));
-									break;
+								bMoveNext = xmlReader.Read();
+							}
+							catch
+							{
+								xmlReader.ReadOuterXml(); // read past the unreadable node.
+								bMoveNext = true; // a node has potentially been skipped so reset and continue.
+								continue;
+							}
+							if (xmlReader.NodeType == XmlNodeType.Element)
+							{
+								switch (xmlReader.Name)
+								{
+									case FS_SITE:
+										sites.Add(
+										AddSite(xmlReader, pwParent)
+										);
+										break;
+									case FS_GROUP:
+										sites.AddRange(AddGroup(xmlReader, pwParent));
+										break;
+									case FS_ROOT:
+										string strExpanded = xmlReader.GetAttribute(FS_EXPANDED);
+										if (strExpanded != null)
+										{
+											pwParent.IsExpanded = bool.Parse(strExpanded);
+										}
+										if (!int.TryParse(xmlReader.GetAttribute(FS_VERSION), out iFSVersion))
+										{
+											iFSVersion = 0; // Version 0.
+										}
+										break;
+									case FS_Views:
+										views = AddViews(xmlReader);
+										break;
+									case FS_TREE:
+										pwParent.IsExpanded = bool.Parse(xmlReader.GetAttribute(FS_EXPANDED));
+										break;
+								}
 							}
 						}
+						xmlReader.Close();
 					}
-					xmlReader.Close();
-					fileStream.Close();
+					finally
+					{
+						fileStream.Close();
+					}
 
                     RunViewMatch(views, sites, false);
 					db.AddPWObjectTree(pwParent);
@@ -250,7 +267,7 @@ namespace DalleRex.DataBaseLibrary
 			{
 				File.Copy(strFileName, strFileName + ".backup", true);
 				File.Delete(strFileName);
-				ApplicationLog.Instance.Error(new Exception(string.Format("{0}: {1},{2}", Language.srFailedToLoad, strFileName, pwRoot, xmlex)));
+				ApplicationLog.Instance.Error(new Exception(string.Format("{0}: {1},{2},{3}", Language.srFailedToLoad, strFileName, pwRoot, xmlex)));
 				ModelessMessageBox.Show(string.Format("{0}: {1}", Language.srFailedToLoad, strFileName));
 			}
 			catch (Exception e)
@@ -283,8 +300,8 @@ namespace DalleRex.DataBaseLibrary
                                           };
                 dynamisGroups.ForEach(view =>
                 {
-                    bool result;
-                    view.Statement.ExecuteStatement(values, out result);
+                    bool result = false;
+                    if (view.HasStatement) view.Statement.ExecuteStatement(values, out result);
                     if (result && !view.MatchingSites.Contains(pwsite)) // match found
                     {
                         matchfound = true;
@@ -475,7 +492,7 @@ namespace DalleRex.DataBaseLibrary
 				{
 					File.Copy(strFilePath, strFilePath + ".backup", true);
 					File.Delete(strFilePath);
-					ApplicationLog.Instance.Error(new Exception(string.Format("{0}: {1},{2}", Language.srFailedToLoad, strFilePath, pwObject.PhoneNumber, xmlex)));
+					ApplicationLog.Instance.Error(new Exception(string.Format("{0}: {1},{2},{3}", Language.srFailedToLoad, strFilePath, pwObject.PhoneNumber, xmlex)));
 					ModelessMessageBox.Show(string.Format("{0}: {1}", Language.srFailedToLoad, strFilePath));
 				}
 			}

@@ -81,10 +81,48 @@ namespace DalleRex.Tests
                 Assert.Equal("North pump,South tank", Names(objRead.MatchingSites));
                 Assert.Same(Site(objDb, "North pump"), objRead.MatchingSites.Find(p => p.Name == "North pump"));
 
+                // a copy's sites and listeners are its own
+                bool blnTold = false;
+                objRead.PropertyChanged += delegate { blnTold = true; };
+                DynamicGroup objCopy = objRead.ShallowCopy();
+                objCopy.MatchingSites.Clear();
+                objCopy.Name = "Copy";
+                Assert.False(blnTold);
+                Assert.Equal("North pump,South tank", Names(objRead.MatchingSites));
+
                 Assert.True(objDb.ViewExists(objView));
                 Assert.True(objDb.RemoveView(objView));
                 Assert.False(objDb.RemoveView(objView));
                 Assert.False(objDb.ViewExists(objRead));
+            }
+        }
+
+        [Fact]
+        public void AViewWithoutStatementMatchesNoSiteAndIsReadBack()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                DataBase objDb = objHost.DataBase;
+                Assert.True(objDb.AddView(new DynamicGroup("Empty")));
+                objDb.AddPWObject("North well", ObjectType.Site, objDb.RootPWObject, true);
+                objDb.UpdateViews(new List<DynamicGroup>(objDb.Views));
+                objDb.PopulateData(true);
+                Assert.Empty(Assert.Single(objDb.Views).MatchingSites);
+            }
+        }
+
+        [Fact]
+        public void AFailedSaveIsShownAndReportedToTheCaller()
+        {
+            using (TestHost objHost = new TestHost())
+            {
+                DynamicGroup objView = new DynamicGroup("No field");
+                objView.Statement = new Statement(null, Operation.GetOperation(OperationType.Equals, false), "x");
+                objHost.DataBase.AddView(objView);
+                ArrayList arrResults;
+                Thread objAnswer = Answer.Press("btnOK");
+                Assert.False(objHost.Host.ExecuteReturn(new PlugCmd(null, "DataBase", "savedatabase", null), out arrResults));
+                Assert.True(objAnswer.Join(5000), "no box was shown");
             }
         }
 
