@@ -578,7 +578,7 @@ namespace DalleRex.DataBaseLibrary
             PWObject objAssociatedSite = a_objPWObject;
             if (a_objPWObject.DataObjectType > ObjectType.Site)
             {
-                objAssociatedSite = a_objPWObject.Parent as PWObject;
+                objAssociatedSite = a_objPWObject.Parent;
             }
             return objAssociatedSite;
         }
@@ -904,7 +904,7 @@ namespace DalleRex.DataBaseLibrary
                 return strLocation;
             }
             PWObject objSiteNode = pwObject.IsLeafNode() ?
-                pwObject.Parent as PWObject : pwObject;
+                pwObject.Parent : pwObject;
             if (objSiteNode != null)
             {
                 if (objSiteNode.IsReferenced)
@@ -932,7 +932,7 @@ namespace DalleRex.DataBaseLibrary
             if (a_objPWObject.DataObjectType == ObjectType.LoggingFunction)
             {
                 string strCompletePath = "";
-                PWObject parent = a_objPWObject.Parent as PWObject;
+                PWObject parent = a_objPWObject.Parent;
                 if (parent != null)
                 {
                     if (parent.IsReferenced)
@@ -1078,7 +1078,7 @@ namespace DalleRex.DataBaseLibrary
                     PWObject objPWSiteObject = null;
                     if (objPWLoggingObject.DataObjectType != ObjectType.Site)
                     {
-                        objPWSiteObject = objPWLoggingObject.GetAssociatedSite() as PWObject;
+                        objPWSiteObject = objPWLoggingObject.GetAssociatedSite();
                     }
                     else
                     {
@@ -2159,7 +2159,7 @@ namespace DalleRex.DataBaseLibrary
                             PWObject parent = objPWObject.DataObjectType != ObjectType.Site &&
                                     objPWObject.DataObjectType != ObjectType.Directory &&
                                     objPWObject.DataObjectType != ObjectType.Group ?
-                            objPWObject.Parent as PWObject : null;
+                            objPWObject.Parent : null;
                             if (Manager.FindObject(strNewName, objPWObject.DataObjectType, parent, false) == null ||
                                 strCurrentFilePath.ToUpper() == strNewSiteFilePath.ToUpper())
                             {
@@ -2587,7 +2587,7 @@ namespace DalleRex.DataBaseLibrary
             if (objVirtualSitePWObject == null)
             {
                 objVirtualSitePWObject = this.AddPWObject(
-                    a_strVirtualSiteName, ObjectType.Site, objPWSiteObject.Parent as PWObject);
+                    a_strVirtualSiteName, ObjectType.Site, objPWSiteObject.Parent);
                 objVirtualSitePWObject.LoggerFamily = objPWSiteObject.LoggerFamily;
             }
 
@@ -2609,7 +2609,7 @@ namespace DalleRex.DataBaseLibrary
             if (objVirtualSitePWObject == null)
             {
                 objVirtualSitePWObject = PWObject.Create(ObjectType.Site, a_strVirtualSiteName,
-                    objPWSiteObject.Parent as PWObject);
+                    objPWSiteObject.Parent);
             }
             objVirtualSitePWObject.CustomValues["PhoneNumber"] = objPWSiteObject.PhoneNumber;
             objVirtualSitePWObject.CustomValues["VirtualSite"] = true;
@@ -2899,7 +2899,7 @@ namespace DalleRex.DataBaseLibrary
             {
                 EventDataBlockTypes eventDataType = a_objPWObject.CustomValues.ContainsKey("EventDataType") ? (EventDataBlockTypes)a_objPWObject.CustomValues["EventDataType"] : EventDataBlockTypes.Events;
                 string channel = a_objPWObject.CustomValues.ContainsKey("Channel") ? (string)a_objPWObject.CustomValues["Channel"] : "";
-                EventData objEventData = GetEventData(a_objPWObject.Parent as PWObject, EventDataBlockTypes.Events);
+                EventData objEventData = GetEventData(a_objPWObject.Parent, EventDataBlockTypes.Events);
 
                 EventDataBlock eventDataBlock = null;
                 if (eventDataType != EventDataBlockTypes.Events && objEventData != null)
@@ -2910,20 +2910,20 @@ namespace DalleRex.DataBaseLibrary
                 {
                     if (eventDataBlock != null)
                     {
-                        if ((eventDataBlock.EventDataEntries[0] as EventEntry).EventTime < dtRangeInfo.StartTime)
+                        if (eventDataBlock.EventDataEntries[0].EventTime < dtRangeInfo.StartTime)
                         {
                             dtRangeInfo.Valid = true;
-                            dtRangeInfo.StartTime = (eventDataBlock.EventDataEntries[0] as EventEntry).EventTime;
+                            dtRangeInfo.StartTime = eventDataBlock.EventDataEntries[0].EventTime;
                         }
-                        if ((eventDataBlock.EventDataEntries[eventDataBlock.EventDataEntries.Count - 1] as EventEntry).EventTime > dtRangeInfo.EndTime)
+                        if (eventDataBlock.EventDataEntries[eventDataBlock.EventDataEntries.Count - 1].EventTime > dtRangeInfo.EndTime)
                         {
                             dtRangeInfo.Valid = true;
-                            dtRangeInfo.EndTime = (eventDataBlock.EventDataEntries[eventDataBlock.EventDataEntries.Count - 1] as EventEntry).EventTime;
+                            dtRangeInfo.EndTime = eventDataBlock.EventDataEntries[eventDataBlock.EventDataEntries.Count - 1].EventTime;
                         }
                         EventDataBlock eventDataBlockSystem = objEventData.GetEventDataBlock(EventDataBlockTypes.Unknown, "");
                         if (eventDataBlockSystem != null)
                         {
-                            SystemEventEntry systemEventEntry = eventDataBlockSystem.GetLastReadBack() as SystemEventEntry;
+                            SystemEventEntry systemEventEntry = eventDataBlockSystem.GetLastReadBack();
                             if (systemEventEntry != null)
                             {
                                 dtRangeInfo.EndTime = systemEventEntry.EventTime;
@@ -2951,7 +2951,7 @@ namespace DalleRex.DataBaseLibrary
         private PWObject MergeObject(PWObject a_objPWObject, object a_objDatabase, bool bPWObjectStart)
         {
             DataBase objTmpDatabase = (DataBase)a_objDatabase;
-            PWObject parent = a_objPWObject.Parent as PWObject;
+            PWObject parent = a_objPWObject.Parent;
             if (parent != null)
             {
                 if (parent.DataObjectType != ObjectType.Root)
@@ -3674,9 +3674,9 @@ namespace DalleRex.DataBaseLibrary
                 if (Assembly.GetEntryAssembly().GetName().Name == "DalleRex")
                 {
 
-                    dpcctrl.FlowUnits = DataUnitsType.GetDefaultUnits((LoggingFunctionEnum)LoggingFunction.FlowRate, (DataUnitsEnum)DataUnitsType.FlowRateMetricLS);
-                    dpcctrl.PressureUnits = DataUnitsType.GetDefaultUnits((LoggingFunctionEnum)LoggingFunction.Pressure, (DataUnitsEnum)DataUnitsType.PressureMetricmbar);
-                    dpcctrl.TotalUnits = DataUnitsType.GetDefaultUnits((LoggingFunctionEnum)LoggingFunction.Totaliser, (DataUnitsEnum)DataUnitsType.TotaliserMetricm3);
+                    dpcctrl.FlowUnits = DataUnitsType.GetDefaultUnits(LoggingFunction.FlowRate, DataUnitsType.FlowRateMetricLS);
+                    dpcctrl.PressureUnits = DataUnitsType.GetDefaultUnits(LoggingFunction.Pressure, DataUnitsType.PressureMetricmbar);
+                    dpcctrl.TotalUnits = DataUnitsType.GetDefaultUnits(LoggingFunction.Totaliser, DataUnitsType.TotaliserMetricm3);
                 }
                 else
                 {

@@ -25,7 +25,7 @@ namespace DalleRex.DataBaseLibrary
 
 		public DerivedSiteSkeleton(DataBase dataBase, PWObject pwObjectSite, bool bNew) {
 			this.m_DataBase = dataBase;
-            m_PWObjectGroup = (bNew) ? pwObjectSite : pwObjectSite.Parent as PWObject;
+            m_PWObjectGroup = (bNew) ? pwObjectSite : pwObjectSite.Parent;
 			m_Name = bNew ? m_DataBase.GetNextAvailableSiteName() : (string)pwObjectSite.Name.Clone();
 			m_PWObjectSite = bNew ? null : pwObjectSite;
 			if(!bNew) LoadConfig();
@@ -49,7 +49,7 @@ namespace DalleRex.DataBaseLibrary
 
 		public void AddLinks(PWObject site) {
 			foreach(LoggingFunctionSkeleton lfs in GetSourceLoggingFunctionSkeletons()) {
-				PWObject sourceSite = lfs.m_PWObject == null ? null : lfs.m_PWObject.Parent as PWObject;
+				PWObject sourceSite = lfs.m_PWObject == null ? null : lfs.m_PWObject.Parent;
 
 				if(sourceSite != null) {
 					site.m_BackwardDerivedSites.Add(sourceSite);
@@ -169,7 +169,7 @@ namespace DalleRex.DataBaseLibrary
 
 		public override string ToString()
 		{
-			return (GetType().Name.ToString() + "{" + m_Name + "}");
+			return (GetType().Name + "{" + m_Name + "}");
 		}
 
 		public virtual void SaveConfig() {

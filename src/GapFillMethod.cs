@@ -136,7 +136,7 @@ namespace DalleRex.DataBaseLibrary
 			++index; // 1;
 			m_eType = (GapFillMethod.eType)Enum.Parse(typeof(GapFillMethod.eType), DataBase.GetQuotedValue(splits[index]));
 			++index; // 2;
-			m_Value = (double)double.Parse(DataBase.GetQuotedValue(splits[index]), CultureInfo.InvariantCulture);
+			m_Value = double.Parse(DataBase.GetQuotedValue(splits[index]), CultureInfo.InvariantCulture);
 			++index; // 3;
 			m_FillFromDate = DateTime.Parse(DataBase.GetQuotedValue(splits[index]), CultureInfo.InvariantCulture);
 			++index; // 4;

@@ -27,7 +27,7 @@ namespace DalleRex.DataBaseLibrary
 
 		public override string ToString()
 		{
-			return (GetType().Name.ToString() + " {" + m_SiteName + " " + m_Name + "}");
+			return (GetType().Name + " {" + m_SiteName + " " + m_Name + "}");
 		}
 	}
 }
