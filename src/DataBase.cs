@@ -384,7 +384,7 @@ namespace DalleRex.DataBaseLibrary
         {
             bool blnResult = false;
             string strPCPath = "";
-            string strDescription = "";
+            string strPDAPath = "";
             try
             {
                 PlugCmd objRetPlugCmd = null;
@@ -422,12 +422,12 @@ namespace DalleRex.DataBaseLibrary
                             }
                         }
                     }
-                    strDescription = Path.Combine(m_PDADataBaseDir, a_objPDAPWObject.FileInfo.FileName);
+                    strPDAPath = Path.Combine(m_PDADataBaseDir, a_objPDAPWObject.FileInfo.FileName);
                     Directory.CreateDirectory(strPCPath);
 
                     foreach (PDAPWObject objPDAPWObjectChild in a_objPDAPWObject.Children)
                     {
-                        if (!CopyAndEditPDADataFile(strPCPath, strDescription, objPDAPWObjectChild))
+                        if (!CopyAndEditPDADataFile(strPCPath, strPDAPath, objPDAPWObjectChild))
                         {
                             throw new IOException(Language.srDataBaseCopyError);
                         }
@@ -435,8 +435,8 @@ namespace DalleRex.DataBaseLibrary
                 }
                 else
                 {
-                    strDescription = Path.Combine(m_PDADataBaseDir, a_objPDAPWObject.Parent.FileInfo.FileName);
-                    if (!CopyAndEditPDADataFile(Path.Combine(m_strDataBaseLoc, a_objPDAPWObject.Parent.FileInfo.FileName), strDescription, a_objPDAPWObject))
+                    strPDAPath = Path.Combine(m_PDADataBaseDir, a_objPDAPWObject.Parent.FileInfo.FileName);
+                    if (!CopyAndEditPDADataFile(Path.Combine(m_strDataBaseLoc, a_objPDAPWObject.Parent.FileInfo.FileName), strPDAPath, a_objPDAPWObject))
                     {
                         throw new Exception(Language.srDataBaseCopyError);
                     }
@@ -446,7 +446,7 @@ namespace DalleRex.DataBaseLibrary
             }
             catch (IOException)
             {
-                string f = "";
+                string strTempFolder = "";
                 try
                 {
                     if (ModelessMessageBox.Show(Language.srAppendData,
@@ -456,20 +456,20 @@ namespace DalleRex.DataBaseLibrary
                         MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                     {
                         // Append to DataBase
-                        f = Path.Combine(Path.GetTempPath(), a_objPDAPWObject.FileInfo.FileName);
-                        Directory.CreateDirectory(f);
+                        strTempFolder = Path.Combine(Path.GetTempPath(), a_objPDAPWObject.FileInfo.FileName);
+                        Directory.CreateDirectory(strTempFolder);
                         foreach (PDAPWObject objPDAPWObject in a_objPDAPWObject.Children)
                         {
                             if (objPDAPWObject.DataObjectType == ObjectType.LoggingFunction)
                             {
-                                CopyAndEditPDADataFile(f, strDescription, objPDAPWObject);
-                                AddLoggingFunction(GetLoggedData(Path.Combine(f, objPDAPWObject.FileInfo.FileName)), false);
-                                File.Delete(Path.Combine(f, objPDAPWObject.FileInfo.FileName));
+                                CopyAndEditPDADataFile(strTempFolder, strPDAPath, objPDAPWObject);
+                                AddLoggingFunction(GetLoggedData(Path.Combine(strTempFolder, objPDAPWObject.FileInfo.FileName)), false);
+                                File.Delete(Path.Combine(strTempFolder, objPDAPWObject.FileInfo.FileName));
                                 a_blnDataAppended = true;
                             }
                         }
                         blnResult = true;
-                        Directory.Delete(f);
+                        Directory.Delete(strTempFolder);
                     }
                     else
                     {
@@ -479,8 +479,8 @@ namespace DalleRex.DataBaseLibrary
                 catch
                 {
                     blnResult = false;
-                    if (Directory.Exists(f))
-                        Directory.Delete(f, true);
+                    if (Directory.Exists(strTempFolder))
+                        Directory.Delete(strTempFolder, true);
                 }
             }
             catch (Exception e)
@@ -502,16 +502,16 @@ namespace DalleRex.DataBaseLibrary
                 || a_objPDAPWObject.DataObjectType == ObjectType.LoggingFunction
                 || a_objPDAPWObject.DataObjectType == ObjectType.Event))
                 {
-                    string a_strTocopy = Path.Combine(a_strPCPath, a_objPDAPWObject.FileInfo.FileName);
-                    string strPCFile = Path.Combine(a_strPDAPath, a_objPDAPWObject.FileInfo.FileName);
+                    string strPCFile = Path.Combine(a_strPCPath, a_objPDAPWObject.FileInfo.FileName);
+                    string strPDAFile = Path.Combine(a_strPDAPath, a_objPDAPWObject.FileInfo.FileName);
                     bool success = false;
                     if (a_objPDAPWObject.DataObjectType == ObjectType.Setup)
                     {
-                        success = m_objRapi.CopyFileFromDevice(a_strTocopy, strPCFile, true);
+                        success = m_objRapi.CopyFileFromDevice(strPCFile, strPDAFile, true);
                     }
                     else
                     {
-                        success = m_objRapi.CopyFileFromDevice(a_strTocopy, strPCFile);
+                        success = m_objRapi.CopyFileFromDevice(strPCFile, strPDAFile);
                     }
                     if (success)
                     {
@@ -1156,8 +1156,8 @@ namespace DalleRex.DataBaseLibrary
                 {
                     if (objPWLoggingObject.IsReferenced)
                     {
-                        PWObject o = Manager.FindObject(objLoggedData.SiteName, ObjectType.Site, null, false);
-                        objPWLoggingFunctionObject = Manager.FindObject(objLoggedData.FullDescription, ObjectType.LoggingFunction, o, false);
+                        PWObject objSite = Manager.FindObject(objLoggedData.SiteName, ObjectType.Site, null, false);
+                        objPWLoggingFunctionObject = Manager.FindObject(objLoggedData.FullDescription, ObjectType.LoggingFunction, objSite, false);
                     }
                     else if (objPWLoggingFunctionObject == null)
                     {
@@ -1757,11 +1757,11 @@ namespace DalleRex.DataBaseLibrary
             return GetConfigData(GetPath(a_objPWObject), type, typeArgs);
         }
 
-        public object GetConfigData(string filenName, Type type, object[] typeArgs)
+        public object GetConfigData(string fileName, Type type, object[] typeArgs)
         {
             object objLoggerConfig = Activator.CreateInstance(type, typeArgs);
             LoggerConfig loggerconfig = objLoggerConfig as LoggerConfig;
-            GetConfigData(filenName, loggerconfig);
+            GetConfigData(fileName, loggerconfig);
 
             return objLoggerConfig;
         }
@@ -2139,7 +2139,7 @@ namespace DalleRex.DataBaseLibrary
             return RenamePWObject(objPWObject, strNewName, false);
         }
 
-        private bool RenamePWObject(PWObject objPWObject, string strNewName, bool strAllowLoggedData)
+        private bool RenamePWObject(PWObject objPWObject, string strNewName, bool blnAllowLoggedData)
         {
             bool blnResult = false;
             DatabaseLock.AcquireWriterLock(LockTimeout);
@@ -2150,7 +2150,7 @@ namespace DalleRex.DataBaseLibrary
 
                 if (objPWObject.DataObjectType > ObjectType.Root)
                 {
-                    if ((strAllowLoggedData) || (objPWObject.DataObjectType <= ObjectType.Site))
+                    if ((blnAllowLoggedData) || (objPWObject.DataObjectType <= ObjectType.Site))
                     {
                         if (IsLegalPWObjectName(ref strNewName))
                         {
@@ -2405,17 +2405,17 @@ namespace DalleRex.DataBaseLibrary
             {
                 eType = (EventDataBlockTypes)Enum.Parse(typeof(EventDataBlockTypes), strEventDataBlockType, true);
             }
-            ArrayList params1 = new ArrayList();
-            params1.Add(a_objPWObject);
-            params1.Add(strDestinationPlugInName);
-            params1.Add(eType);
+            ArrayList arrParams = new ArrayList();
+            arrParams.Add(a_objPWObject);
+            arrParams.Add(strDestinationPlugInName);
+            arrParams.Add(eType);
 
             ArrayList alRetPlugCmd = new ArrayList();
-            bool result = a_objHost.ExecuteReturn(new PlugCmd(null, "Database", "recurseloggeddata", params1), out alRetPlugCmd);
+            bool result = a_objHost.ExecuteReturn(new PlugCmd(null, "Database", "recurseloggeddata", arrParams), out alRetPlugCmd);
 
             if (strEventDataBlockType != "")
             {
-                result = result && a_objHost.ExecuteReturn(new PlugCmd(null, "Database", "recurseeventsloggeddata", params1), out alRetPlugCmd);
+                result = result && a_objHost.ExecuteReturn(new PlugCmd(null, "Database", "recurseeventsloggeddata", arrParams), out alRetPlugCmd);
             }
             if (!result)
             {
@@ -2438,8 +2438,8 @@ namespace DalleRex.DataBaseLibrary
                     ArrayList arrParams = new ArrayList();
                     arrParams.Add(objLoggingFunction);
                     arrParams.Add(a_objPWObject);
-                    PlugCmd o = new PlugCmd(this, strSourcePlugIn, "sentloggeddata", arrParams);
-                    m_objHost.Execute(o);
+                    PlugCmd objPlugCmd = new PlugCmd(this, strSourcePlugIn, "sentloggeddata", arrParams);
+                    m_objHost.Execute(objPlugCmd);
                 }
             }
 
@@ -3163,16 +3163,16 @@ namespace DalleRex.DataBaseLibrary
             {
                 FileStream inStream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 XmlReader dataReader = XmlReader.Create(inStream);
-                bool siteneedexame = true;
+                bool blnSiteNotFound = true;
                 string siteName = "";
-                while (siteneedexame && dataReader.Read())
+                while (blnSiteNotFound && dataReader.Read())
                 {
                     if (dataReader.NodeType == XmlNodeType.Element)
                     {
                         if (dataReader.Name == "Site")
                         {
                             siteName = dataReader.GetAttribute("ID");
-                            siteneedexame = false;
+                            blnSiteNotFound = false;
                         }
                     }
                 }
@@ -3255,7 +3255,7 @@ namespace DalleRex.DataBaseLibrary
             return RecurseObjects(OnRecurseObjectsHandler, a_objPWObject, a_objData, false);
         }
 
-        public PWObject RecurseObjects(RecurseObjectsHandler OnRecurseObjectsHandler, PWObject a_objPWObject, object a_objData, bool bDelagateStartAndEnd)
+        public PWObject RecurseObjects(RecurseObjectsHandler OnRecurseObjectsHandler, PWObject a_objPWObject, object a_objData, bool bDelegateStartAndEnd)
         {
             PWObject objReturnPWObject = null;
             if (a_objPWObject == null)
@@ -3268,14 +3268,14 @@ namespace DalleRex.DataBaseLibrary
             {
                 foreach (PWObject objPWObject in a_objPWObject.Children)
                 {
-                    objReturnPWObject = RecurseObjects(OnRecurseObjectsHandler, objPWObject, a_objData, bDelagateStartAndEnd);
+                    objReturnPWObject = RecurseObjects(OnRecurseObjectsHandler, objPWObject, a_objData, bDelegateStartAndEnd);
                     if (objReturnPWObject != null)
                     {
                         break;
                     }
                 }
             }
-            if (objReturnPWObject == null & bDelagateStartAndEnd)
+            if (objReturnPWObject == null & bDelegateStartAndEnd)
             {
                 OnRecurseObjectsHandler(a_objPWObject, a_objData, false);
             }
@@ -3306,7 +3306,7 @@ namespace DalleRex.DataBaseLibrary
                     objLoggedData.Name = objLoggedData.Type.ToString() + strUnit;
                     RenamePWObject(objLoggedDataNode, objLoggedData.FullDescription, true);
 
-                    PWObject objAssosiatedSite = Manager.FindSiteFromChild(objLoggedDataNode);
+                    PWObject objAssociatedSite = Manager.FindSiteFromChild(objLoggedDataNode);
 
                     XmlDocument objXMLDocument = new XmlDocument();
                     objXMLDocument.Load(strFileName);
@@ -3321,7 +3321,7 @@ namespace DalleRex.DataBaseLibrary
                         File.Delete(strFileName);
                         objXMLDocument.Save(GetLoggingFunctionFilePath(objLoggedData));
 
-                        if (objAssosiatedSite != null)
+                        if (objAssociatedSite != null)
                         {
                             Manager.RemovePWObject(objLoggedDataNode, "");
 
@@ -3329,7 +3329,7 @@ namespace DalleRex.DataBaseLibrary
                                 OnRemovePWObjectEventHandler(this, new PWObjectEventArgs(objLoggedDataNode));
 
                             // Only the renamed file is loaded again: the site's other nodes are still in the tree.
-                            LoadLoggedData(GetLoggingFunctionFilePath(objLoggedData), Path.GetFileName(GetLoggingFunctionFilePath(objLoggedData)), objAssosiatedSite);
+                            LoadLoggedData(GetLoggingFunctionFilePath(objLoggedData), Path.GetFileName(GetLoggingFunctionFilePath(objLoggedData)), objAssociatedSite);
                         }
                         ModelessMessageBox.Show(Language.srDataFormatedSuccessfully, Language.srFormatDataType, MessageBoxButtons.OK, MessageBoxIcon.None,
                             MessageBoxDefaultButton.Button1);

@@ -118,8 +118,8 @@ namespace DalleRex.DataBaseLibrary
 						if (strLine.StartsWith("<DerivedSite")) {
 							Done = strLine.EndsWith("/>");
 							string[] strSplit = strLine.Split('=');
-							int strSplitItem = 1;
-							m_bIncludeCumulative = (DataBase.GetQuotedValue(strSplit[strSplitItem++]) == "True");
+							int iSplitItem = 1;
+							m_bIncludeCumulative = (DataBase.GetQuotedValue(strSplit[iSplitItem++]) == "True");
 						} else if (strLine.StartsWith("<LoggingFunctions")) {
 							LoadLoggingFunctions(streamReader);
 							m_GapFillMethod = GapFillMethod.FromStream(streamReader);
@@ -148,11 +148,11 @@ namespace DalleRex.DataBaseLibrary
 				if (strLine.StartsWith("<LoggingFunction")) {
 					strSplit = strLine.Split('=');
 
-					int strSplitItem = 1;
-					string name = DataBase.GetQuotedValue(strSplit[strSplitItem++]);
-					string siteName = DataBase.GetQuotedValue(strSplit[strSplitItem++]);
-					LoggingFunctionSkeleton.eType Type = (LoggingFunctionSkeleton.eType)Enum.Parse(typeof(LoggingFunctionSkeleton.eType), DataBase.GetQuotedValue(strSplit[strSplitItem++]), false);
-					LoggingFunctionSkeleton loggingFunctionSkeleton = new LoggingFunctionSkeleton(m_DataBase, siteName, name, Type);
+					int iSplitItem = 1;
+					string name = DataBase.GetQuotedValue(strSplit[iSplitItem++]);
+					string siteName = DataBase.GetQuotedValue(strSplit[iSplitItem++]);
+					LoggingFunctionSkeleton.eType eType = (LoggingFunctionSkeleton.eType)Enum.Parse(typeof(LoggingFunctionSkeleton.eType), DataBase.GetQuotedValue(strSplit[iSplitItem++]), false);
+					LoggingFunctionSkeleton loggingFunctionSkeleton = new LoggingFunctionSkeleton(m_DataBase, siteName, name, eType);
 
 					m_SourceLoggingFunctionSkeletons.Add(loggingFunctionSkeleton);
 				}

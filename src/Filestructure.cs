@@ -280,12 +280,12 @@ namespace DalleRex.DataBaseLibrary
 			return new StructureInfo(views, sites);
 		}
 
-        internal static bool RunViewMatch(List<DynamicGroup> dynamisGroups, PWObject site, bool remove)
+        internal static bool RunViewMatch(List<DynamicGroup> dynamicGroups, PWObject site, bool remove)
 	    {
-            return RunViewMatch(dynamisGroups, new List<PWObject>{site}, remove);
+            return RunViewMatch(dynamicGroups, new List<PWObject>{site}, remove);
 	    }
 
-        internal static bool RunViewMatch(List<DynamicGroup> dynamisGroups, List<PWObject> sites, bool remove)
+        internal static bool RunViewMatch(List<DynamicGroup> dynamicGroups, List<PWObject> sites, bool remove)
         {
             var matchfound = false;
             sites.ForEach(pwsite =>
@@ -298,7 +298,7 @@ namespace DalleRex.DataBaseLibrary
                                               new FieldValue(Field.GetField(FieldType.SiteID), pwsite.SiteID),
                                               new FieldValue(Field.GetField(FieldType.SiteName), pwsite.Name)
                                           };
-                dynamisGroups.ForEach(view =>
+                dynamicGroups.ForEach(view =>
                 {
                     bool result = false;
                     if (view.HasStatement) view.Statement.ExecuteStatement(values, out result);

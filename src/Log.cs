@@ -63,9 +63,9 @@ namespace DalleRex.DataBaseLibrary
 		/// Write the result of the last backup attempt.
 		/// </summary>
 		/// <param name="a_blnSuccess">Indicates whether the last attempt was successfull</param>
-		/// <param name="a_strDecription">Description of the event.</param>
+		/// <param name="a_strDescription">Description of the event.</param>
 		/// <returns>Indicates whether the log file has been written.</returns>
-		public bool Write(bool a_blnSuccess, string a_strDecription)
+		public bool Write(bool a_blnSuccess, string a_strDescription)
 		{
 			bool blnSuccess = false;
 			try
@@ -92,7 +92,7 @@ namespace DalleRex.DataBaseLibrary
 				}
 				else
 				{
-					attDescription.Value = string.Format("{0} {1}. {2} {3}", Language.srAutomaticBackup, Language.srFailed, a_strDecription, DateTime.Now.ToString());
+					attDescription.Value = string.Format("{0} {1}. {2} {3}", Language.srAutomaticBackup, Language.srFailed, a_strDescription, DateTime.Now.ToString());
 				}
 				
 				elmNewObject.Attributes.Append(attDescription);

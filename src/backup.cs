@@ -274,12 +274,12 @@ namespace DalleRex.DataBaseLibrary
 		{
 			try 
 			{
-				ConfigFile frmConfig = new ConfigFile();
+				ConfigFile objFile = new ConfigFile();
 
 				//
 				// Check if AutoBackup is Enabled or not:
 				//
-				m_blnEnabled = frmConfig.GetBoolean("AutoBackUp", "Enabled", m_blnEnabled);
+				m_blnEnabled = objFile.GetBoolean("AutoBackUp", "Enabled", m_blnEnabled);
 				// The flag is reread from the config file, so a run started after backups were
 				// turned off and saved does nothing and leaves the timer as it is.
 				if (!m_blnEnabled)
@@ -372,10 +372,10 @@ namespace DalleRex.DataBaseLibrary
 					string[] strDate = strLastBackup.Split(' ');
 					if (strDate.Length > 0) 
 					{
-						string[] strTimePart = strDate[0].Split('/');
-						if (strTimePart.Length >= 2) 
+						string[] strDatePart = strDate[0].Split('/');
+						if (strDatePart.Length >= 2) 
 						{
-							m_LastBackup = new DateTime(int.Parse(strTimePart[2]), int.Parse(strTimePart[1]), int.Parse(strTimePart[0]), 0, 0, 0);
+							m_LastBackup = new DateTime(int.Parse(strDatePart[2]), int.Parse(strDatePart[1]), int.Parse(strDatePart[0]), 0, 0, 0);
 						}
 					}
 				}
