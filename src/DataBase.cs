@@ -759,9 +759,8 @@ namespace DalleRex.DataBaseLibrary
                             {
                                 logFun.Type = LoggingFunctionType.Parse(GetQuotedValue(strLine[iLineNo]));
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
-                                string s = e.ToString();
                                 logFun.Type = new LoggingFunctionType(LoggingFunctionEnum.Undefined);
                             }
 
@@ -961,7 +960,7 @@ namespace DalleRex.DataBaseLibrary
             try
             {
                 XmlDocument objXMLDocument = new XmlDocument();
-                DatabaseLock.AcquireReaderLock(-1);
+                DatabaseLock.AcquireReaderLock(LockTimeout);
                 objXMLDocument.Load(strFileName);
 
                 objLoggedData = new LoggingFunction();
@@ -1238,7 +1237,6 @@ namespace DalleRex.DataBaseLibrary
         public bool AddEventData(EventData objEventData, bool a_blnExtraParamsOnly)
         {
             PWObject objPWEventObject = null;
-            PWObject objPWEventSiteObject = null;
             DatabaseLock.AcquireWriterLock(LockTimeout);
             try
             {
@@ -1271,8 +1269,7 @@ namespace DalleRex.DataBaseLibrary
                     {
                         OnAddPWObjectEventHandler(this, new PWObjectEventArgs(objPWEventObject));
                     }
-                    string path = "";
-                    string strLocation = Path.Combine(m_strDataBaseLoc, objPWEventObject != null ? objPWEventObject.Name : path);
+                    string strLocation = Path.Combine(m_strDataBaseLoc, objPWEventObject != null ? objPWEventObject.Name : "");
                     if (!Directory.Exists(strLocation))
                     {
                         Directory.CreateDirectory(strLocation);
@@ -1339,10 +1336,9 @@ namespace DalleRex.DataBaseLibrary
                 DatabaseLock.ReleaseWriterLock();
 
             }
-            objPWEventSiteObject = objPWEventObject;
-            if (objPWEventSiteObject != null)
+            if (objPWEventObject != null)
             {
-                objPWEventSiteObject.CallOnEvent(objEventData);
+                objPWEventObject.CallOnEvent(objEventData);
             }
 
             return objPWEventObject != null;
@@ -3212,11 +3208,9 @@ namespace DalleRex.DataBaseLibrary
                     else
                     {
                         strChannel = eventDataBlock.ExtraParameters.ContainsKey("Channel") ? eventDataBlock.ExtraParameters["Channel"] : "";
-                        string strNewName = String.Format("{0} {1} {2}", eventDataBlock.TypeDescription, strDescription, strChannel);
-                        strObjNodeDescription = strNewName;
+                        strObjNodeDescription = String.Format("{0} {1} {2}", eventDataBlock.TypeDescription, strDescription, strChannel);
                     }
-                    PWObject objPWEventObject = null;
-                    objPWEventObject = FindObject(strObjNodeDescription, ObjectType.Event, objPWSiteObject, false);
+                    PWObject objPWEventObject = FindObject(strObjNodeDescription, ObjectType.Event, objPWSiteObject, false);
                     if (objPWEventObject == null)
                     {
                         objPWEventObject = AddPWObject(strObjNodeDescription, ObjectType.Event, objPWSiteObject, false);
@@ -3444,8 +3438,7 @@ namespace DalleRex.DataBaseLibrary
                     }
                 case "getdatabaselocation":
                     {
-                        string location = this.DataBaseLocation;
-                        a_objCmd.ArgOut = location;
+                        a_objCmd.ArgOut = this.DataBaseLocation;
                         blnResult = true;
                         break;
                     }
@@ -3683,12 +3676,10 @@ namespace DalleRex.DataBaseLibrary
                     dpcctrl.HideUnits();
                 }
 
-                string strTabLabel = Language.srGeneral;
-
                 dpcctrl.SiteIDMask = SiteIDMask;
                 dpcctrl.IsSiteIDMaskEnabled = IsSiteIDMaskEnabled;
 
-                return new PWTabPage[] { new PWTabPage(strTabLabel, this, dpcctrl) };
+                return new PWTabPage[] { new PWTabPage(Language.srGeneral, this, dpcctrl) };
             }
         }
 

@@ -195,12 +195,11 @@ namespace DalleRex.DataBaseLibrary.DynamicGroups
         /// <returns>True once the statement has been executed</returns>
         public bool ExecuteStatement(List<FieldValue> values, out bool result)
         {
-            bool exec = true;
             bool resultBool = RunThisStatement(values);
             resultBool = CheckStatements(values, resultBool, this.m_childstatements);
             resultBool = CheckStatements(values, resultBool, this.m_righthandstatements);
             result = resultBool;
-            return exec;
+            return true;
         }
 
         private bool CheckStatements(List<FieldValue> values, bool currentresult, List<StatementOperation> statements)
