@@ -151,9 +151,9 @@ namespace DalleRex.CommonData
             XmlDocument objDocument = new XmlDocument();
             // The blocks sit in a Site element whose ID names the site, as in the other site files,
             // so that a rename of the site rewrites it.
-            XmlElement objRoot = objDocument.CreateElement("Site");
-            objRoot.SetAttribute("ID", m_strSiteName);
-            objDocument.AppendChild(objDocument.CreateElement("EventData")).AppendChild(objRoot);
+            XmlElement objSite = objDocument.CreateElement("Site");
+            objSite.SetAttribute("ID", m_strSiteName);
+            objDocument.AppendChild(objDocument.CreateElement("EventData")).AppendChild(objSite);
             foreach (EventDataBlock objBlock in m_objEventDataBlocks)
             {
                 if (objBlock.EventDataEntries.Count == 0)
@@ -162,7 +162,7 @@ namespace DalleRex.CommonData
                 }
                 XmlElement objBlockNode = objDocument.CreateElement("Block");
                 objBlockNode.SetAttribute("Type", objBlock.Type.ToString());
-                objRoot.AppendChild(objBlockNode);
+                objSite.AppendChild(objBlockNode);
                 foreach (KeyValuePair<string, string> objPair in objBlock.ExtraParameters)
                 {
                     XmlElement objParameter = objDocument.CreateElement("Parameter");
@@ -193,10 +193,10 @@ namespace DalleRex.CommonData
         {
             XmlDocument objDocument = new XmlDocument();
             objDocument.LoadXml(a_strXmlText);
-            XmlElement objRoot = (XmlElement)objDocument.DocumentElement.SelectSingleNode("Site");
-            m_strSiteName = objRoot.GetAttribute("ID");
+            XmlElement objSite = (XmlElement)objDocument.DocumentElement.SelectSingleNode("Site");
+            m_strSiteName = objSite.GetAttribute("ID");
             m_objEventDataBlocks.Clear();
-            foreach (XmlElement objBlockNode in objRoot.SelectNodes("Block"))
+            foreach (XmlElement objBlockNode in objSite.SelectNodes("Block"))
             {
                 EventDataBlockTypes eType = (EventDataBlockTypes)Enum.Parse(typeof(EventDataBlockTypes), objBlockNode.GetAttribute("Type"), true);
                 if (a_eFilter != EventDataBlockTypes.Unknown && a_eFilter != EventDataBlockTypes.Events && eType != a_eFilter)
