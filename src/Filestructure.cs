@@ -325,14 +325,14 @@ namespace DalleRex.DataBaseLibrary
 		private static List<DynamicGroup> AddViews(XmlReader xmlReader)
 		{
 			var dynamicGroups = new List<DynamicGroup>();
-			var xmlReader2 = xmlReader.ReadSubtree();
-			while (xmlReader2.Read())
+			var subtreeReader = xmlReader.ReadSubtree();
+			while (subtreeReader.Read())
 			{
-				if (xmlReader.NodeType == XmlNodeType.Element && xmlReader2.Name == FS_View)
+				if (xmlReader.NodeType == XmlNodeType.Element && subtreeReader.Name == FS_View)
 				{
-                    var dynamicGroup = new DynamicGroup(new Guid(xmlReader2.GetAttribute(FS_ID)), xmlReader2.GetAttribute(FS_NAME))
+                    var dynamicGroup = new DynamicGroup(new Guid(subtreeReader.GetAttribute(FS_ID)), subtreeReader.GetAttribute(FS_NAME))
 				                {
-				                    IsExpanded = bool.Parse(xmlReader2.GetAttribute(FS_EXPANDED)),
+				                    IsExpanded = bool.Parse(subtreeReader.GetAttribute(FS_EXPANDED)),
 				                    Statement = AddStatements(xmlReader)
 				                };
 				    dynamicGroups.Add(dynamicGroup);
@@ -344,21 +344,21 @@ namespace DalleRex.DataBaseLibrary
 		private static Statement AddStatements(XmlReader xmlReader)
 		{
 			Statement mainStatement = null;
-			var xmlReader2 = xmlReader.ReadSubtree();
-			while (xmlReader2.Read())
+			var subtreeReader = xmlReader.ReadSubtree();
+			while (subtreeReader.Read())
 			{
-				if (xmlReader.NodeType == XmlNodeType.Element && xmlReader2.Name == FS_Statement)
+				if (xmlReader.NodeType == XmlNodeType.Element && subtreeReader.Name == FS_Statement)
 				{
-					var statement = new Statement(Field.Parse(xmlReader2.GetAttribute(FS_Field)),
-                                        Operation.Parse(xmlReader2.GetAttribute(FS_Operation), 
-										bool.Parse(xmlReader2.GetAttribute(FS_Inverse))), 
-										xmlReader2.GetAttribute(FS_Criteria));
+					var statement = new Statement(Field.Parse(subtreeReader.GetAttribute(FS_Field)),
+                                        Operation.Parse(subtreeReader.GetAttribute(FS_Operation), 
+										bool.Parse(subtreeReader.GetAttribute(FS_Inverse))), 
+										subtreeReader.GetAttribute(FS_Criteria));
 
 					if (mainStatement == null)
 					{
 						mainStatement = statement;
 					}
-					var basicOperation = xmlReader2.GetAttribute(FS_BasicOperation);
+					var basicOperation = subtreeReader.GetAttribute(FS_BasicOperation);
 					if (basicOperation != null)
 					{
 						var bop = (BasicOperationType)Enum.Parse(typeof(BasicOperationType), basicOperation, true);
@@ -371,7 +371,7 @@ namespace DalleRex.DataBaseLibrary
 							mainStatement.OrElse(statement);
 						}
 					}
-					AddChildStatements(xmlReader2, statement);
+					AddChildStatements(subtreeReader, statement);
 				}
 			}
 			return mainStatement;
@@ -380,17 +380,17 @@ namespace DalleRex.DataBaseLibrary
 		private static void AddChildStatements(XmlReader xmlReader, Statement parent)
 		{
 			Statement statement = null;
-			var xmlReader2 = xmlReader.ReadSubtree();
-			xmlReader2.Read();
-			while (xmlReader2.Read())
+			var subtreeReader = xmlReader.ReadSubtree();
+			subtreeReader.Read();
+			while (subtreeReader.Read())
 			{
-				if (xmlReader.NodeType == XmlNodeType.Element && xmlReader2.Name == FS_Statement)
+				if (xmlReader.NodeType == XmlNodeType.Element && subtreeReader.Name == FS_Statement)
 				{
-					statement = new Statement(Field.Parse(xmlReader2.GetAttribute(FS_Field)), 
-										Operation.Parse(xmlReader2.GetAttribute(FS_Operation), 
-										bool.Parse(xmlReader2.GetAttribute(FS_Inverse))), 
-										xmlReader2.GetAttribute(FS_Criteria));
-					var basicOperation = xmlReader2.GetAttribute(FS_BasicOperation);
+					statement = new Statement(Field.Parse(subtreeReader.GetAttribute(FS_Field)), 
+										Operation.Parse(subtreeReader.GetAttribute(FS_Operation), 
+										bool.Parse(subtreeReader.GetAttribute(FS_Inverse))), 
+										subtreeReader.GetAttribute(FS_Criteria));
+					var basicOperation = subtreeReader.GetAttribute(FS_BasicOperation);
 					if (basicOperation != null)
 					{
 						var bop = (BasicOperationType)Enum.Parse(typeof(BasicOperationType), basicOperation, true);
@@ -402,7 +402,7 @@ namespace DalleRex.DataBaseLibrary
 						{
 							parent.OrElse(statement, true);
 						}
-						AddChildStatements(xmlReader2, statement); // Recurse.
+						AddChildStatements(subtreeReader, statement); // Recurse.
 					}
 				}
 			}
@@ -412,14 +412,14 @@ namespace DalleRex.DataBaseLibrary
 		{
 			var newSites = new List<PWObject>();
 			PWObject pwGroup = PWObject.Create(ObjectType.SubGroup, xmlReader.GetAttribute(FS_ID), parent, bool.Parse(xmlReader.GetAttribute(FS_EXPANDED)));
-			var xmlReader2 = xmlReader.ReadSubtree();
-			while (xmlReader2.Read())
+			var subtreeReader = xmlReader.ReadSubtree();
+			while (subtreeReader.Read())
 			{
 				if (xmlReader.NodeType == XmlNodeType.Element)
 				{
-					if (xmlReader2.Name == FS_SITE)
+					if (subtreeReader.Name == FS_SITE)
 					{
-						newSites.Add(AddSite(xmlReader2, pwGroup));
+						newSites.Add(AddSite(subtreeReader, pwGroup));
 					}
 				}
 			}
@@ -430,18 +430,18 @@ namespace DalleRex.DataBaseLibrary
 		{
 			List<PWObject> newSites = new List<PWObject>();
 			PWObject pwGroup = PWObject.Create(ObjectType.Group, xmlReader.GetAttribute(FS_ID), parent, bool.Parse(xmlReader.GetAttribute(FS_EXPANDED)));
-			XmlReader xmlReader2 = xmlReader.ReadSubtree();
-			while (xmlReader2.Read())
+			XmlReader subtreeReader = xmlReader.ReadSubtree();
+			while (subtreeReader.Read())
 			{
 				if (xmlReader.NodeType == XmlNodeType.Element)
 				{
-					if (xmlReader2.Name == FS_SITE)
+					if (subtreeReader.Name == FS_SITE)
 					{
-						newSites.Add(AddSite(xmlReader2, pwGroup));
+						newSites.Add(AddSite(subtreeReader, pwGroup));
 					}
-					if (xmlReader2.Name == FS_SUBGROUP)
+					if (subtreeReader.Name == FS_SUBGROUP)
 					{
-						newSites.AddRange(AddSubGroup(xmlReader2, pwGroup));
+						newSites.AddRange(AddSubGroup(subtreeReader, pwGroup));
 					}
 				}
 			}
