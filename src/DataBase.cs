@@ -55,7 +55,7 @@ namespace DalleRex.DataBaseLibrary
 
         public const string ILLEGAL_CHARS = @"\/:*?""<>|@,!";
 
-        private const string m_Location = "Location";
+        private const string LOCATION_VALUENAME = "Location";
 
         public const string EXPORT_CONFIG_SECTION = "Export";
 
@@ -334,7 +334,7 @@ namespace DalleRex.DataBaseLibrary
                 }
                 else
                 {
-                    strLocation = (string)regDb.GetValue(m_Location);
+                    strLocation = (string)regDb.GetValue(LOCATION_VALUENAME);
                     regDb.Close();
                 }
                 return strLocation;
@@ -367,8 +367,8 @@ namespace DalleRex.DataBaseLibrary
                 strDbLocPart = strDbLocPart.Substring("SOFTWARE".Length + 1);
             }
             RegistryKey regDbLoc = regSoftware.CreateSubKey(strDbLocPart);
-            regDbLoc.SetValue(m_Location, a_strVal);
-            string strLocation = (string)regDbLoc.GetValue(m_Location);
+            regDbLoc.SetValue(LOCATION_VALUENAME, a_strVal);
+            string strLocation = (string)regDbLoc.GetValue(LOCATION_VALUENAME);
             regDbLoc.Close();
             regSoftware.Close();
             return strLocation;
