@@ -162,8 +162,8 @@ namespace DalleRex.DataBaseLibrary
                 tw.WriteAttributeString(FS_Criteria, childstatement.Statement.Criteria);
 				tw.WriteAttributeString(FS_BasicOperation, childstatement.BasicOperation.ToString());
 				SaveChildStatements(tw, childstatement.Statement.ChildStatements);
-				tw.WriteEndElement();
 				SaveRightHandStatements(tw, childstatement);
+				tw.WriteEndElement();
 			}
 		}
 

@@ -66,13 +66,22 @@ namespace DalleRex.Tests
                 objView.Statement = objStatement;
                 objView.IsExpanded = true;
 
+                // ID starts with B OR (phone contains A12 AND Radcom): the group is read back as one
+                Statement objGroup = Make(FieldType.PhoneNumber, OperationType.Contains, "A12");
+                objGroup.AndAlso(Make(FieldType.LoggerType, OperationType.Equals, "Radcom"));
+                DynamicGroup objGrouped = new DynamicGroup("Grouped");
+                objGrouped.Statement = Make(FieldType.SiteID, OperationType.StartsWith, "B");
+                objGrouped.Statement.OrElse(objGroup, true);
+
                 Assert.True(objDb.AddView(objView));
                 Assert.False(objDb.AddView(objView.ShallowCopy()));
+                Assert.True(objDb.AddView(objGrouped));
                 ArrayList arrResults;
                 objHost.Host.ExecuteReturn(new PlugCmd(null, "DataBase", "savedatabase", null), out arrResults);
 
                 objDb.PopulateData(true);
-                Assert.Single(objDb.Views);
+                Assert.Equal(2, objDb.Views.Count);
+                Assert.Equal("North pump,South tank", Names(objDb.Views[1].MatchingSites));
                 DynamicGroup objRead = objDb.Views[0];
                 Assert.Equal(objView.ID, objRead.ID);
                 Assert.Equal("Mine", objRead.Name);
