@@ -3313,7 +3313,8 @@ namespace DalleRex.DataBaseLibrary
                         ((XmlElement)tNodeList[0]).SetAttribute("Units", objLoggedData.DataUnits.ToString(true, true));
 
                         File.Delete(strFileName);
-                        objXMLDocument.Save(GetLoggingFunctionFilePath(objLoggedData));
+                        string strNewFileName = GetLoggingFunctionFilePath(objLoggedData);
+                        objXMLDocument.Save(strNewFileName);
 
                         if (objAssociatedSite != null)
                         {
@@ -3323,7 +3324,7 @@ namespace DalleRex.DataBaseLibrary
                                 OnRemovePWObjectEventHandler(this, new PWObjectEventArgs(objLoggedDataNode));
 
                             // Only the renamed file is loaded again: the site's other nodes are still in the tree.
-                            LoadLoggedData(GetLoggingFunctionFilePath(objLoggedData), Path.GetFileName(GetLoggingFunctionFilePath(objLoggedData)), objAssociatedSite);
+                            LoadLoggedData(strNewFileName, Path.GetFileName(strNewFileName), objAssociatedSite);
                         }
                         ModelessMessageBox.Show(Language.srDataFormatedSuccessfully, Language.srFormatDataType, MessageBoxButtons.OK, MessageBoxIcon.None,
                             MessageBoxDefaultButton.Button1);
