@@ -178,6 +178,7 @@ namespace DalleRex.DataBaseLibrary
 				tw.WriteAttributeString(FS_Criteria, childstatement.Statement.Criteria);
 				tw.WriteAttributeString(FS_BasicOperation, childstatement.BasicOperation.ToString());
 				SaveChildStatements(tw, childstatement.Statement.ChildStatements);
+				SaveRightHandStatements(tw, childstatement);
 				tw.WriteEndElement();
 			}
 		}

@@ -73,15 +73,26 @@ namespace DalleRex.Tests
                 objGrouped.Statement = Make(FieldType.SiteID, OperationType.StartsWith, "B");
                 objGrouped.Statement.OrElse(objGroup, true);
 
+                // ID starts with B OR (phone contains 555 AND (type is None OR name contains well)): three levels
+                Statement objInner = Make(FieldType.LoggerType, OperationType.Equals, "None");
+                objInner.OrElse(Make(FieldType.SiteName, OperationType.Contains, "well"));
+                Statement objMiddle = Make(FieldType.PhoneNumber, OperationType.Contains, "555");
+                objMiddle.AndAlso(objInner);
+                DynamicGroup objDeep = new DynamicGroup("Deep");
+                objDeep.Statement = Make(FieldType.SiteID, OperationType.StartsWith, "B");
+                objDeep.Statement.OrElse(objMiddle, true);
+
                 Assert.True(objDb.AddView(objView));
                 Assert.False(objDb.AddView(objView.ShallowCopy()));
                 Assert.True(objDb.AddView(objGrouped));
+                Assert.True(objDb.AddView(objDeep));
                 ArrayList arrResults;
                 objHost.Host.ExecuteReturn(new PlugCmd(null, "DataBase", "savedatabase", null), out arrResults);
 
                 objDb.PopulateData(true);
-                Assert.Equal(2, objDb.Views.Count);
+                Assert.Equal(3, objDb.Views.Count);
                 Assert.Equal("North pump,South tank", Names(objDb.Views[1].MatchingSites));
+                Assert.Equal("East well,South tank", Names(objDb.Views[2].MatchingSites));
                 DynamicGroup objRead = objDb.Views[0];
                 Assert.Equal(objView.ID, objRead.ID);
                 Assert.Equal("Mine", objRead.Name);
