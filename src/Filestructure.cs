@@ -162,23 +162,7 @@ namespace DalleRex.DataBaseLibrary
                 tw.WriteAttributeString(FS_Criteria, childstatement.Statement.Criteria);
 				tw.WriteAttributeString(FS_BasicOperation, childstatement.BasicOperation.ToString());
 				SaveChildStatements(tw, childstatement.Statement.ChildStatements);
-				SaveRightHandStatements(tw, childstatement);
-				tw.WriteEndElement();
-			}
-		}
-
-		private static void SaveRightHandStatements(XmlTextWriter tw, StatementOperation operation)
-		{
-			foreach (var childstatement in operation.Statement.RightHandStatements)
-			{
-				tw.WriteStartElement(FS_Statement);
-				tw.WriteAttributeString(FS_Field, childstatement.Statement.SelectedField.FieldType.ToString());
-				tw.WriteAttributeString(FS_Operation, childstatement.Statement.SelectedOperation.OperationType.ToString());
-				tw.WriteAttributeString(FS_Inverse, childstatement.Statement.SelectedOperation.InverseOperation.ToString());
-				tw.WriteAttributeString(FS_Criteria, childstatement.Statement.Criteria);
-				tw.WriteAttributeString(FS_BasicOperation, childstatement.BasicOperation.ToString());
-				SaveChildStatements(tw, childstatement.Statement.ChildStatements);
-				SaveRightHandStatements(tw, childstatement);
+				SaveChildStatements(tw, childstatement.Statement.RightHandStatements);
 				tw.WriteEndElement();
 			}
 		}
